@@ -1,0 +1,12 @@
+namespace PelriVik.Diagnostico.Modelos;
+
+/// <summary>
+/// Severity, in rising order.
+/// </summary>
+public enum NivelHallazgo
+{
+    Correcto,
+    Informativo,
+    Advertencia,
+    Problema,
+}
