@@ -314,7 +314,7 @@ public sealed partial class ServidorLC : IAsyncDisposable
             bool paso = await Licencia.RevisarAsync();
             JsonObject a = EstadoJson(Licencia.Actual());
             a["ok"] = paso;
-            a["resultado"] = paso ? "Licencia revisada." : LicenciaLC.MensajeCodigo("SIN_CONEXION");
+            a["resultado"] = paso ? "Licencia revisada." : LicenciaLC.MensajeCodigo("SIN_CONEXION", null);
             return Json(a);
         });
 
@@ -472,7 +472,7 @@ public sealed partial class ServidorLC : IAsyncDisposable
         EstadoLicencia e = Licencia.Actual();
         if (e.UsuariosPermitidos <= 0)
         {
-            return e.Modo is ModoLicencia.PruebaVencida or ModoLicencia.Sin
+            return e.Modo is ModoLicencia.Prueba or ModoLicencia.PruebaVencida
                 ? "licencia_prueba: Durante la prueba gratis solo puede entrar el propietario."
                 : "licencia_limite: Tu licencia no incluye usuarios adicionales.";
         }

@@ -25,7 +25,7 @@ public interface IClienteAdb
     Task<ResultadoProceso> ShellAsync(string serial, string comando, CancellationToken ct = default);
 
     /// <summary>Mide el tiempo de ida y vuelta de un comando mínimo contra el teléfono.</summary>
-    Task<(bool Ok, double Ms, bool TimedOut, string Salida)> PingAsync(string serial, TimeSpan limite, CancellationToken ct = default);
+    Task<(bool ok, double ms, bool agotado, string? error)> PingAsync(string serial, TimeSpan limite, CancellationToken ct = default);
 
     /// <summary>Copia un archivo de la máquina al teléfono.</summary>
     Task<ResultadoProceso> PushAsync(string serial, string local, string remoto, CancellationToken ct = default);

@@ -73,10 +73,10 @@ public static class ParserFastboot
         // through unchanged.
         return new InfoFastboot(
             Producto: Getvar("product"),
-            VersionBootloader: Getvar("version-bootloader"),
-            SlotActual: Getvar("current-slot"),
+            Bootloader: Getvar("version-bootloader"),
+            Slot: Getvar("current-slot"),
             Seguro: Boleano(Getvar("secure")),
-            DesbloqueoPermitido: Boleano(Getvar("unlocked")));
+            Desbloqueado: Boleano(Getvar("unlocked")));
     }
 
     /// <summary>yes/no/true/false → Sí/No. Lo que el equipo no expone se queda en blanco, nunca en inventado.</summary>

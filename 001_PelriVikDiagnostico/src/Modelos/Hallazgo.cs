@@ -6,4 +6,7 @@ public sealed record Hallazgo(
     NivelHallazgo Nivel,
     string Titulo,
     string Detalle,
-    IReadOnlyList<string> PosiblesCausas);
+    IReadOnlyList<string> PosiblesCausas)
+{
+    public Hallazgo(NivelHallazgo nivel, string titulo, string detalle) : this(nivel, titulo, detalle, []) { }
+}

@@ -73,11 +73,11 @@ public sealed class ServicioDispositivos
                 Modo: ModoConexion.Adb,
                 Serial: a.Serial,
                 Fabricante: fabricante,
-                NombreSugerido: a.Modelo ?? hardware?.Nombre ?? string.Empty,
+                Modelo: a.Modelo ?? hardware?.Nombre ?? string.Empty,
                 Vid: hardware?.Vid,
                 Pid: hardware?.Pid,
                 EstadoAdb: a.Estado,
-                DetalleEstado: TextoEstado(a.Estado)));
+                EstadoTexto: TextoEstado(a.Estado)));
         }
 
         foreach (var f in fastboot)
@@ -88,11 +88,11 @@ public sealed class ServicioDispositivos
                 Modo: ModoConexion.Fastboot,
                 Serial: f.Serial,
                 Fabricante: hardware?.Fabricante ?? string.Empty,
-                NombreSugerido: hardware?.Nombre ?? "Modo Fastboot",
+                Modelo: hardware?.Nombre ?? "Modo Fastboot",
                 Vid: hardware?.Vid,
                 Pid: hardware?.Pid,
                 EstadoAdb: null,
-                DetalleEstado: "Modo Fastboot (bootloader)"));
+                EstadoTexto: "Modo Fastboot (bootloader)"));
         }
 
         // Todo lo que es USB y no entró por ADB/Fastboot (variantes, drivers caídos...).
@@ -111,11 +111,11 @@ public sealed class ServicioDispositivos
                 ModoConexion.SoloUsb,
                 Serial: x.Serial,
                 Fabricante: x.Fabricante ?? $"VID {x.Vid}",
-                NombreSugerido: x.Nombre,
+                Modelo: x.Nombre,
                 Vid: x.Vid,
                 Pid: x.Pid,
                 EstadoAdb: null,
-                DetalleEstado: x.TieneProblemaDriver
+                EstadoTexto: x.TieneProblemaDriver
                     ? x.Estado ?? "Problema de driver"
                     : "Solo USB (sin ADB ni Fastboot)"));
         }

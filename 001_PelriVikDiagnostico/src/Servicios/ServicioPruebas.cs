@@ -62,8 +62,8 @@ public sealed class ServicioPruebas
         return new ResultadoComunicacion(
             Intentos: intentos,
             Exitosos: exitosos,
-            MsPromedio: tiempos.Count > 0 ? tiempos.Average() : null,
-            MsMaximo: tiempos.Count > 0 ? tiempos.Max() : null,
+            LatenciaPromedioMs: tiempos.Count > 0 ? tiempos.Average() : null,
+            LatenciaMaximaMs: tiempos.Count > 0 ? tiempos.Max() : null,
             TiemposAgotados: agotados
         );
     }
@@ -312,7 +312,7 @@ public sealed class ServicioPruebas
             Muestras: muestras,
             Desconexiones: desconexiones,
             Reconexiones: reconexiones,
-            ErroresComunicacion: errores,
+            Errores: errores,
             TiempoSinComunicacion: sinComunicacion > TimeSpan.Zero ? sinComunicacion : null,
             Cancelada: cancelada
         );

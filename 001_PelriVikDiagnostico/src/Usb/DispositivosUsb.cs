@@ -140,14 +140,14 @@ public static class InterpreteUsb
                 Fabricante: enCatalogo ? (marca!) : valida.Fabricante,
                 Vid: vid0,
                 Pid: pid0,
-                NumeroSerie: items.Select(x => x.Serie).FirstOrDefault(s => s is not null),
+                Serial: items.Select(x => x.Serie).FirstOrDefault(s => s is not null),
                 conError,
                 Estado: conError
                     ? $"Error de driver (código {items.First(x => x.Entrada.CodigoError != 0).Entrada.CodigoError})"
                     : valida.Estado,
                 Interfaz: dominante,
-                PnpDeviceId: valida.PnpDeviceId,
-                Proveedor: string.Join(" · ",
+                InstanceId: valida.PnpDeviceId,
+                Driver: string.Join(" · ",
                     items.Select(x => x.Entrada.Fabricante).Where(f => !string.IsNullOrWhiteSpace(f)).Distinct())));
         }
         return dispositivos;
