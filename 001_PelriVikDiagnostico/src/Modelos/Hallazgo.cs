@@ -8,5 +8,5 @@ public sealed record Hallazgo(
     string Detalle,
     IReadOnlyList<string> PosiblesCausas)
 {
-    public Hallazgo(NivelHallazgo nivel, string titulo, string detalle) : this(nivel, titulo, detalle, []) { }
+    internal Hallazgo(NivelHallazgo nivel, string titulo, string detalle) : this(nivel, titulo, detalle, []) { }
 }

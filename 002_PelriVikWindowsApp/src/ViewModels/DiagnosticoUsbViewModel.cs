@@ -381,7 +381,7 @@ public sealed partial class DiagnosticoUsbViewModel : ObservableObject, IDisposa
     {
         (ModoTexto, ModoTipo, ModoGlifo) = d?.Modo switch
         {
-            ModoConexion.Adb => d.EstadoAdb == EstadoAdb.Listo
+            ModoConexion.Adb => d.EstadoAdb == EstadoAdb.Dispositivo
                 ? ("ADB", "Success", "\uE73E")
                 : ("ADB (sin acceso)", "Warning", "\uE7BA"),
             ModoConexion.Fastboot => ("Fastboot", "Purple", "\uE72E"),
@@ -411,7 +411,7 @@ public sealed partial class DiagnosticoUsbViewModel : ObservableObject, IDisposa
         if (d?.Serial is not { } serial) return;
         try
         {
-            if (d.Modo == ModoConexion.Adb && d.EstadoAdb == EstadoAdb.Listo)
+            if (d.Modo == ModoConexion.Adb && d.EstadoAdb == EstadoAdb.Dispositivo)
             {
                 var info = await new ServicioInfo(_adb).LeerAsync(serial);
                 // The selection may have changed while the read was awaited; results for a device
@@ -506,7 +506,7 @@ public sealed partial class DiagnosticoUsbViewModel : ObservableObject, IDisposa
             ProbarComunicacion, ProbarTransferencia, ProbarEstabilidad,
             DuracionElegida(), 10, 4_194_304);
 
-        var avance = new Progress<PelriVik.Diagnostico.Servicios.Progreso>(p =>
+        var avance = new Progress<PelriVik.Diagnostico.Modelos.Progreso>(p =>
         {
             Progreso = p.Porcentaje;
             MensajeProgreso = p.Mensaje;
