@@ -252,7 +252,7 @@ public static class ParserAdb
         // Each "processor: N" line counts as one core.
         int nucleos = lineas.Count(l => Regex.IsMatch(l, @"^processor\s*:\s*\d+", RegexOptions.IgnoreCase));
 
-        string? Buscar(string clave) => lineas.Where(l => l.StartsWith(clave, StringComparison.OrdinalIgnoreCase) && l.Contains(':'))
+        string? Buscar(string clave) => lineas.Where(l => l.StartsWith(clave, StringComparison.Ordinal) && l.Contains(':'))
             .Select(l => l[(l.IndexOf(':') + 1)..].Trim())
             .FirstOrDefault(v => v.Length > 0);
 
