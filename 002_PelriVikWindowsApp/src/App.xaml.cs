@@ -411,13 +411,13 @@ public partial class App : Application
                 if (!chatViewModel.VistaActiva)
                 {
                     SonidoAviso.Reproducir();
-                    Toast.Mostrar($"{m.Emisor}: {m.Texto}", TipoToast.Info, 6.0);
+                    Toast.Mostrar($"{m.Nombre}: {m.Texto}", TipoToast.Info, 6.0);
                 }
             }
             else
             {
                 SonidoAviso.Reproducir();
-                BandejaSistema.Avisar(m.Emisor, m.Texto, () => chatViewModel.AbrirConversacion(m.De));
+                BandejaSistema.Avisar(m.Nombre, m.Texto, () => chatViewModel.AbrirConversacion(m.Correo));
                 AvisosAsignacion.Parpadear();
             }
         };

@@ -291,16 +291,16 @@ public sealed class GraficaArea : FrameworkElement
         double opacidad, double grosor)
     {
         dc.DrawGeometry(Sparkline.DegradadoDe(color, opacidad), null,
-            Sparkline.Trazo(puntos, cerrar: true, yBase: area.Bottom, area.Top, area.Bottom));
+            Sparkline.Trazo(puntos, suave: true, cerrarHasta: area.Bottom, area.Top, area.Bottom));
         var pen = new Pen(color, grosor) { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
-        dc.DrawGeometry(null, pen, Sparkline.Trazo(puntos, cerrar: true, yBase: null, area.Top, area.Bottom));
+        dc.DrawGeometry(null, pen, Sparkline.Trazo(puntos, suave: true, cerrarHasta: null, area.Top, area.Bottom));
     }
 
     /// <summary>Línea quebrada con un marcador por punto (datos discretos).</summary>
     private static void DibujarLinea(DrawingContext dc, List<Point> puntos, Brush color, int n)
     {
         var pen = new Pen(color, 2.2) { LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
-        dc.DrawGeometry(null, pen, Sparkline.Trazo(puntos, cerrar: false, yBase: null, 0, 0));
+        dc.DrawGeometry(null, pen, Sparkline.Trazo(puntos, suave: false, cerrarHasta: null, 0, 0));
         // Markers are left off beyond 40 points, where they would run together.
         if (n > 40) return;
         foreach (var p in puntos)

@@ -41,6 +41,22 @@ public sealed class EstadoDispositivoColorConverter : IValueConverter
 }
 
 /// <summary>
+/// Convierte el código de estado de un dispositivo en su etiqueta legible
+/// (<see cref="Services.DocumentosOrden.EtiquetasEstado"/>); un código desconocido sale tal cual
+/// y null sale vacío.
+/// </summary>
+public sealed class EstadoDispositivoLabelConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is string codigo
+            ? Services.DocumentosOrden.EtiquetasEstado.GetValueOrDefault(codigo, codigo)
+            : string.Empty;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}
+
+/// <summary>
 /// Formatea una fecha ISO 8601 recibida del backend a formato local corto.
 /// </summary>
 public sealed class IsoDateConverter : IValueConverter
@@ -185,7 +201,7 @@ public sealed class PeriodoFinanzasTextoConverter : IValueConverter
     {
         // Any value that is not a PeriodoFinanzas is shown as the current month, matching the
         // default arms below.
-        var periodo = value is PeriodoFinanzas p ? p : PeriodoFinanzas.MesEnCurso;
+        var periodo = value is PeriodoFinanzas p ? p : PeriodoFinanzas.Mes;
 
         // The patterns match only string parameters. Null or any other parameter gives the period
         // name.
@@ -193,23 +209,23 @@ public sealed class PeriodoFinanzasTextoConverter : IValueConverter
         {
             "comparacion" => periodo switch
             {
-                PeriodoFinanzas.Hoy => "vs. ayer",
-                PeriodoFinanzas.Ultimos7Dias => "vs. los 7 días anteriores",
-                PeriodoFinanzas.PersonalizadoFechas => "vs. los días previos de igual duración",
+                PeriodoFinanzas.Dia => "vs. ayer",
+                PeriodoFinanzas.Semana => "vs. los 7 días anteriores",
+                PeriodoFinanzas.Rango => "vs. los días previos de igual duración",
                 _ => "vs. el mes anterior completo"
             },
             "serie" => periodo switch
             {
-                PeriodoFinanzas.Hoy => "Por día · últimos 7 días",
-                PeriodoFinanzas.Ultimos7Dias => "Por semana · últimas 4 semanas",
-                PeriodoFinanzas.PersonalizadoFechas => "Dentro del rango de fechas elegido",
+                PeriodoFinanzas.Dia => "Por día · últimos 7 días",
+                PeriodoFinanzas.Semana => "Por semana · últimas 4 semanas",
+                PeriodoFinanzas.Rango => "Dentro del rango de fechas elegido",
                 _ => "Por mes · últimos 6 meses"
             },
             _ => periodo switch
             {
-                PeriodoFinanzas.Hoy => "Hoy",
-                PeriodoFinanzas.Ultimos7Dias => "Últimos 7 días",
-                PeriodoFinanzas.PersonalizadoFechas => "Rango de fechas elegido",
+                PeriodoFinanzas.Dia => "Hoy",
+                PeriodoFinanzas.Semana => "Últimos 7 días",
+                PeriodoFinanzas.Rango => "Rango de fechas elegido",
                 _ => "Mes en curso"
             }
         };

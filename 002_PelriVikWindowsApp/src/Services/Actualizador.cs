@@ -63,6 +63,8 @@ public static class Actualizador
 
     public static async Task<(EstadoActualizacion estado, UpdateInfo? info)> BuscarAsync()
     {
+        // Sin instalador no hay a dónde actualizarse: Velopack lanzaría y se leería como sin conexión.
+        if (!Instalada) return (EstadoActualizacion.NoInstalada, null);
         try
         {
             // timeout corto: sin internet o con el bucket caído no debe congelar el arranque
@@ -70,11 +72,11 @@ public static class Actualizador
             // A null result means the index was read and no newer version exists, which is
             // different from the error states.
             return info is null
-                ? (EstadoActualizacion.ActualizadoNoEncontrado, null)
-                : (EstadoActualizacion.DisponibleEncontrado, info);
+                ? (EstadoActualizacion.AlDia, null)
+                : (EstadoActualizacion.Disponible, info);
         }
-        catch (TimeoutException) { return (EstadoActualizacion.ErrorTimeout, null); }
-        catch { return (EstadoActualizacion.ErrorNoSePudoBuscar, null); }
+        catch (TimeoutException) { return (EstadoActualizacion.SinConexion, null); }
+        catch { return (EstadoActualizacion.SinConexion, null); }
     }
 
     // Intenta apagar el servidor ADB si está corriendo. Si adb.exe está en uso, el

@@ -160,20 +160,7 @@ public static class AuditoriaPdf
                 });
             });
 
-            page.Footer().Row(row =>
-            {
-                row.RelativeItem().Text("PelriVik LC · Auditoría").FontSize(8).FontColor(Gris);
-                // Page number and total are filled in by QuestPDF at layout time, for example
-                // "Página 2 de 5".
-                row.RelativeItem().AlignRight().Text(t =>
-                {
-                    t.DefaultTextStyle(s => s.FontSize(8).FontColor(Gris));
-                    t.Span("Página ");
-                    t.CurrentPageNumber();
-                    t.Span(" de ");
-                    t.TotalPages();
-                });
-            });
+            page.Footer().Row(row => ReportesPdf.PiePagina(row, "PelriVik LC · Auditoría"));
         })).GeneratePdf(ruta);
     }
 

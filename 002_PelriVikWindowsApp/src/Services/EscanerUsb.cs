@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using PelriVik.Windows.App.Controls;
-using PelriVik.Windows.App.Modales;
 using PelriVik.Windows.App.ViewModels;
 
 namespace PelriVik.Windows.App.Services;

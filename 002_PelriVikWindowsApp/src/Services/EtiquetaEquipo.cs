@@ -206,7 +206,7 @@ public static class EtiquetaEquipo
         Campo(d.Falla, ffalla, medio, maxLineas: 3, u, tw, ref y, c, x, bottom);
     }
 
-    private static void DibujarQr(SKCanvas c, string contenido, SKRect caja, SKColor color)
+    internal static void DibujarQr(SKCanvas c, string contenido, SKRect caja, SKColor color)
     {
         using var gen = new QRCodeGenerator();
         using var datos = gen.CreateQrCode(contenido, QRCodeGenerator.ECCLevel.Q);
@@ -234,9 +234,9 @@ public static class EtiquetaEquipo
         }
     }
 
-    private static SKPaint Relleno(SKColor color) => new() { Color = color, Style = SKPaintStyle.Fill, IsAntialias = true };
+    internal static SKPaint Relleno(SKColor color) => new() { Color = color, Style = SKPaintStyle.Fill, IsAntialias = true };
 
-    private static SKFont Fuente(string familia, bool negrita, float size)
+    internal static SKFont Fuente(string familia, bool negrita, float size)
         => new(SKTypeface.FromFamilyName(familia, negrita ? SKFontStyle.Bold : SKFontStyle.Normal) ?? SKTypeface.Default, size, 1, 0)
         {
             Subpixel = true,
@@ -270,7 +270,7 @@ public static class EtiquetaEquipo
     }
 
     // Como máximo 'max' líneas de texto partido por palabras; lo que sobre sale recortado en la última.
-    private static List<string> Lineas(string texto, SKFont f, float maxW, int max)
+    internal static List<string> Lineas(string texto, SKFont f, float maxW, int max)
     {
         var res = new List<string>();
         var actual = string.Empty;

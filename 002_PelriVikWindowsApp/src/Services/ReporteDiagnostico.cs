@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using PelriVik.Core.Anti;
 using PelriVik.Core.Models;
 using PelriVik.Diagnostico.Modelos;
 using PelriVik.Diagnostico.Proveedores;

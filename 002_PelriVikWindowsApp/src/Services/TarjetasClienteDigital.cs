@@ -39,14 +39,14 @@ public static class TarjetaCliente
         // At 600 dpi the scale is 8.33, so a full card is about 2022×1276 px.
         var escala = dpi / 72f;
         float w, h;
-        if (contenido == ContenidoTarjeta.TarjetaCompleta)
+        if (contenido == ContenidoTarjeta.Tarjeta)
         {
             w = Pt(AnchoMm);
             h = Pt(AltoMm);
         }
         else
         {
-            (w, h) = tipo == TipoCodigoTarjeta.CodigoQr ? (Pt(34), Pt(40)) : (Pt(64), Pt(28));
+            (w, h) = tipo == TipoCodigoTarjeta.Qr ? (Pt(34), Pt(40)) : (Pt(64), Pt(28));
         }
         using var bmp = new SKBitmap((int)Math.Round(w * escala), (int)Math.Round(h * escala));
         using (var c = new SKCanvas(bmp))
@@ -55,9 +55,9 @@ public static class TarjetaCliente
             // The logo may be null, either because none was given or because it failed to decode.
             // The drawing methods skip it in that case.
             using var logo = marca.LogoPng != null ? SKBitmap.Decode(marca.LogoPng) : null;
-            if (contenido == ContenidoTarjeta.TarjetaCompleta)
+            if (contenido == ContenidoTarjeta.Tarjeta)
             {
-                if (tipo == TipoCodigoTarjeta.CodigoQr) DibujarQrTarjeta(c, w, h, folio, marca, logo);
+                if (tipo == TipoCodigoTarjeta.Qr) DibujarQrTarjeta(c, w, h, folio, marca, logo);
                 else DibujarBarrasTarjeta(c, w, h, folio, marca, logo);
             }
             else DibujarSoloCodigo(c, w, h, folio, tipo);
@@ -72,7 +72,7 @@ public static class TarjetaCliente
         string carpeta, IProgress<int>? progreso = null)
     {
         Directory.CreateDirectory(carpeta);
-        var prefijo = contenido == ContenidoTarjeta.TarjetaCompleta ? "tarjetas" : (tipo == TipoCodigoTarjeta.CodigoQr ? "qr" : "barras");
+        var prefijo = contenido == ContenidoTarjeta.Tarjeta ? "tarjetas" : (tipo == TipoCodigoTarjeta.Qr ? "qr" : "barras");
         // Requires a non-empty list, because folios[0] throws on an empty one. The name is built
         // from the first and last folio.
         var ruta = Path.Combine(carpeta, $"{prefijo}_{folios[0]}_{folios[^1]}.zip");
@@ -159,7 +159,7 @@ public static class TarjetaCliente
         var alto = fuente.Metrics.Descent - fuente.Metrics.Ascent;
         // The code box leaves a band at the bottom for the folio text plus half a margin.
         var caja = new SKRect(m, m, w - m, h - m - alto - m * 0.5f);
-        if (tipo == TipoCodigoTarjeta.CodigoQr)
+        if (tipo == TipoCodigoTarjeta.Qr)
         {
             var lado = Math.Min(caja.Width, caja.Height);
             DibujarQr(c, folio, SKRect.Create(caja.Left + (caja.Width - lado) / 2f, caja.Top + (caja.Height - lado) / 2f, lado, lado), SKColors.Black);

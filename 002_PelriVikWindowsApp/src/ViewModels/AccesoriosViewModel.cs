@@ -741,7 +741,7 @@ public sealed partial class AccesoriosViewModel : ObservableObject, IFormularioD
         ErrorMessage = null;
         try
         {
-            var actualizado = await _repo.AgregarStockAsync(accesorio);
+            var actualizado = await _repo.AgregarStockAsync(accesorio, 1);
             var indice = _todos.FindIndex(a => a.Id == actualizado.Id);
             if (indice >= 0) _todos[indice] = actualizado;
             RecalcularEstadisticas();

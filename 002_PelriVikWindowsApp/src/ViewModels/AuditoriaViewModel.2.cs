@@ -234,7 +234,7 @@ public sealed partial class AuditoriaViewModel : ObservableObject
 
         try
         {
-            var lote = await _repo.ListarAsync(Filtro(), desplazamiento: 0, tamano: TamanoPagina);
+            var lote = await _repo.ListarAsync(Filtro(), desde: 0, cantidad: TamanoPagina);
             // Checked before touching _todos. A stale batch must not replace the list of a newer
             // filter.
             if (generacion != _generacion) return;
@@ -286,7 +286,7 @@ public sealed partial class AuditoriaViewModel : ObservableObject
         {
             // The offset counts server rows, not filtered Eventos. The text search is applied only
             // on the client, after loading.
-            var lote = await _repo.ListarAsync(Filtro(), desplazamiento: _siguiente, tamano: TamanoPagina);
+            var lote = await _repo.ListarAsync(Filtro(), desde: _siguiente, cantidad: TamanoPagina);
             _todos.AddRange(lote.Select(Crear));
             _siguiente += lote.Count;
             QuedanMas = lote.Count == TamanoPagina;
@@ -403,7 +403,7 @@ public sealed partial class AuditoriaViewModel : ObservableObject
             // The last full batch can leave the total slightly above whatever a caller expects.
             while (eventos.Count < 20_000)
             {
-                var lote = await _repo.ListarAsync(filtro, desplazamiento: eventos.Count, tamano: 1000);
+                var lote = await _repo.ListarAsync(filtro, desde: eventos.Count, cantidad: 1000);
                 eventos.AddRange(lote.Select(Crear));
                 if (lote.Count < 1000) break;
             }

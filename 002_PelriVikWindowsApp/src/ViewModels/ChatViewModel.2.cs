@@ -229,6 +229,27 @@ public sealed partial class ChatViewModel : ObservableObject
         finally { CargandoHilo = false; }
     }
 
+    /// <summary>
+    /// Pinta el hilo (ya en orden ascendente) en lugar del anterior: cada mensaje marca su día
+    /// cuando cambia respecto del anterior, y al final la vista baja al último.
+    /// </summary>
+    private void PintarHilo(IReadOnlyList<Core.Models.ChatMensaje> hilo)
+    {
+        var yo = _repo.MiCorreo;
+        Mensajes.Clear();
+        foreach (var m in hilo)
+        {
+            var fecha = (m.CreatedAt ?? DateTime.UtcNow).ToLocalTime();
+            Mensajes.Add(new MensajeChat
+            {
+                Id = m.Id, Texto = m.Texto, EsMio = m.DeCorreo == yo, Fecha = fecha,
+                MostrarDia = Mensajes.LastOrDefault()?.Fecha.Date != fecha.Date,
+                Leido = m.LeidoAt != null
+            });
+        }
+        DesplazarAlFinal?.Invoke(this, EventArgs.Empty);
+    }
+
     /// <summary>Que la vista baje al último mensaje.</summary>
     public event EventHandler? DesplazarAlFinal;
 

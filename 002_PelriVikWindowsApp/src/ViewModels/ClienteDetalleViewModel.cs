@@ -404,7 +404,7 @@ public sealed partial class ClienteDetalleViewModel : ObservableObject
                 metodoPago,
                 monto,
                 Cliente.Id,
-                concepto: null,
+                nota: null,
                 "default");
 
             NotificarCambioCliente();
@@ -475,7 +475,7 @@ public sealed partial class ClienteDetalleViewModel : ObservableObject
                 metodoPago,
                 monto,
                 Cliente.Id,
-                concepto: concepto ?? "Anticipo",
+                nota: concepto ?? "Anticipo",
                 "default");
 
             NotificarCambioCliente();

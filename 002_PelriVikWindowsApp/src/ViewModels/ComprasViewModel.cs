@@ -562,7 +562,7 @@ public sealed partial class ComprasViewModel : ObservableObject, IFormularioDial
             if (!creada.EsCreditado && creada.Total > 0)
                 await _caja.InsertarMovimientoAsync(
                     "WITHDRAWAL", creada.MetodoPago, creada.Total,
-                    concept: Etiqueta("Compra de inventario", creada));
+                    nota: Etiqueta("Compra de inventario", creada));
 
             // Called without a dictionary, so it uses the logo already loaded for the supplier.
             AsignarLogo(card);
@@ -656,7 +656,7 @@ public sealed partial class ComprasViewModel : ObservableObject, IFormularioDial
                         Categoria = item.TipoItem["ACCESORIO_".Length..],
                         PrecioCosto = item.CostoUnitario,
                         Proveedor = compra.ProveedorNombre,
-                    }, publicar: false);
+                    });
                     var guardado = await _accesorioRepo.AgregarStockAsync(nuevoAccesorio, item.Cantidad);
                     _accesoriosCache.Add(guardado);
                     item.AccesorioId = guardado.Id;
@@ -671,7 +671,7 @@ public sealed partial class ComprasViewModel : ObservableObject, IFormularioDial
                         Nombre = item.Nombre,
                         CostoUnitario = item.CostoUnitario,
                         ProveedorId = compra.ProveedorId,
-                    }, publicar: false);
+                    });
                     var guardada = await _piezaRepo.RegistrarEntradaAsync(nueva, item.Cantidad, item.CostoUnitario, nota, compra.ProveedorId);
                     _piezasCache.Add(guardada);
                     item.PiezaId = guardada.Id;
@@ -850,7 +850,7 @@ public sealed partial class ComprasViewModel : ObservableObject, IFormularioDial
             if (card.Compra.Total > 0)
                 await _caja.InsertarMovimientoAsync(
                     "WITHDRAWAL", metodo, card.Compra.Total,
-                    concept: Etiqueta("Pago compra crédito", card.Compra));
+                    nota: Etiqueta("Pago compra crédito", card.Compra));
             card.Compra.EsPagado = true;
             // The method chosen at payment replaces the original one, so later refunds use it.
             card.Compra.MetodoPago = metodo;
@@ -937,7 +937,7 @@ public sealed partial class ComprasViewModel : ObservableObject, IFormularioDial
                     if (!string.IsNullOrWhiteSpace(compra.ProveedorNombre)) concepto += $" ({compra.ProveedorNombre})";
                     // A refund is recorded as "SALE", money coming into the cash drawer, using the
                     // purchase's payment method.
-                    await _caja.InsertarMovimientoAsync("SALE", compra.MetodoPago, porReembolsar, concept: concepto);
+                    await _caja.InsertarMovimientoAsync("SALE", compra.MetodoPago, porReembolsar, nota: concepto);
                 }
             }
 
@@ -1052,7 +1052,7 @@ public sealed partial class ComprasViewModel : ObservableObject, IFormularioDial
                     // method.
                     await _caja.InsertarMovimientoAsync(
                         "SALE", metodo, devolucion.MontoReembolso,
-                        concept: $"Devolución: {devolucion.NombreItem}");
+                        nota: $"Devolución: {devolucion.NombreItem}");
                 }
             }
 

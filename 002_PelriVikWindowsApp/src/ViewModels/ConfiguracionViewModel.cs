@@ -58,9 +58,9 @@ public sealed partial class ConfiguracionViewModel : ObservableObject
     /// <summary>El respaldo completo sólo incluye los módulos que tu usuario puede ver.</summary>
     private static bool PuedeVer(ModuloRespaldo m) => m switch
     {
-        ModuloRespaldo.Ordenes => Sesion.VerOrdenes,
+        ModuloRespaldo.Dispositivos => Sesion.VerOrdenes,
         ModuloRespaldo.Clientes => Sesion.VerClientes,
-        ModuloRespaldo.Productos or ModuloRespaldo.Compras => Sesion.VerCompras,
+        ModuloRespaldo.Proveedores or ModuloRespaldo.Compras => Sesion.VerCompras,
         _ => Sesion.VerInventario,
     };
 
@@ -349,11 +349,11 @@ public sealed partial class ConfiguracionViewModel : ObservableObject
     public string TextoBotonZip => $"Descargar ZIP ({CantidadTarjetasValida})";
 
     /// <summary>La leyenda sólo aplica al combinado con QR; en el resto se oculta.</summary>
-    public bool LeyendaVisible => ContenidoTarjeta == ContenidoTarjeta.FolioYQr &&
+    public bool LeyendaVisible => ContenidoTarjeta == ContenidoTarjeta.Tarjeta &&
                                   TipoCodigoTarjeta == TipoCodigoTarjeta.Qr;
 
     /// <summary>La tarjeta vertical es más angosta que la horizontal.</summary>
-    public double AnchoVistaTarjeta => ContenidoTarjeta == ContenidoTarjeta.FolioYQr ? 340 :
+    public double AnchoVistaTarjeta => ContenidoTarjeta == ContenidoTarjeta.Tarjeta ? 340 :
         TipoCodigoTarjeta == TipoCodigoTarjeta.Qr ? 150 : 260;
 
     partial void OnTipoCodigoTarjetaChanged(TipoCodigoTarjeta value) => NotificarVistaGenerador();

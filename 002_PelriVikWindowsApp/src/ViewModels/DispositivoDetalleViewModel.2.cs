@@ -73,8 +73,8 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
         try
         {
             var cred = await _credenciales.ObtenerAsync(Dispositivo!.Id!.Value);
-            tipo = cred?.tipo ?? "NINGUNO";
-            valor = cred?.valor ?? string.Empty;
+            tipo = cred?.Tipo ?? "NINGUNO";
+            valor = cred?.Valor ?? string.Empty;
         }
         catch
         {
@@ -267,20 +267,20 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
         var mgPiezas = totalPiezasCliente - costoPiezas;
         // The repair cost is counted entirely as profit. Only the parts have a cost subtracted.
         var mgReal = dev.CostoReparacion + mgPiezas;
-        FilasCotizacion.Add(new("Costo de reparación", M(dev.CostoReparacion), "#1F2937", Gordo: false, Nota: false));
-        if (totalPiezasCliente > 0) FilasCotizacion.Add(new("Piezas al cliente", M(totalPiezasCliente), "#1F2937", Gordo: false, Nota: false));
+        FilasCotizacion.Add(new("Costo de reparación", M(dev.CostoReparacion), "#1F2937", Negrita: false, Separador: false));
+        if (totalPiezasCliente > 0) FilasCotizacion.Add(new("Piezas al cliente", M(totalPiezasCliente), "#1F2937", Negrita: false, Separador: false));
         if (TaxCalculator.Activo(_config?.ImpuestoPorcentaje ?? string.Empty) && taxRes.Impuesto > 0)
         {
-            FilasCotizacion.Add(new("Subtotal", M(taxRes.Subtotal), "#1F2937", Gordo: false, Nota: true));
-            FilasCotizacion.Add(new(nomImp, M(taxRes.Impuesto), "#6B7280", Gordo: false, Nota: false));
+            FilasCotizacion.Add(new("Subtotal", M(taxRes.Subtotal), "#1F2937", Negrita: false, Separador: true));
+            FilasCotizacion.Add(new(nomImp, M(taxRes.Impuesto), "#6B7280", Negrita: false, Separador: false));
         }
-        FilasCotizacion.Add(new("Total al cliente", M(taxRes.Total), "#1F2937", Gordo: true, Nota: true));
-        if (anticipo > 0) FilasCotizacion.Add(new("Anticipo / saldo a favor", "-" + M(anticipo), "#16A34A", Gordo: false, Nota: false));
-        FilasCotizacion.Add(new("Saldo pendiente", M(saldo), "#1F2937", Gordo: true, Nota: true));
-        if (costoPiezas > 0) FilasCotizacion.Add(new("Costo de piezas", M(costoPiezas), "#DC2626", Gordo: false, Nota: true));
-        if (dev.CostoReparacion > 0) FilasCotizacion.Add(new("Ganancia mano de obra", M(dev.CostoReparacion), "#2563EB", Gordo: false, Nota: false));
-        if (totalPiezasCliente > 0) FilasCotizacion.Add(new("Ganancia piezas", M(mgPiezas), mgPiezas >= 0 ? "#16A34A" : "#DC2626", Gordo: false, Nota: false));
-        FilasCotizacion.Add(new("Ganancia estimada", M(mgReal), mgReal >= 0 ? "#16A34A" : "#DC2626", Gordo: true, Nota: true));
+        FilasCotizacion.Add(new("Total al cliente", M(taxRes.Total), "#1F2937", Negrita: true, Separador: true));
+        if (anticipo > 0) FilasCotizacion.Add(new("Anticipo / saldo a favor", "-" + M(anticipo), "#16A34A", Negrita: false, Separador: false));
+        FilasCotizacion.Add(new("Saldo pendiente", M(saldo), "#1F2937", Negrita: true, Separador: true));
+        if (costoPiezas > 0) FilasCotizacion.Add(new("Costo de piezas", M(costoPiezas), "#DC2626", Negrita: false, Separador: true));
+        if (dev.CostoReparacion > 0) FilasCotizacion.Add(new("Ganancia mano de obra", M(dev.CostoReparacion), "#2563EB", Negrita: false, Separador: false));
+        if (totalPiezasCliente > 0) FilasCotizacion.Add(new("Ganancia piezas", M(mgPiezas), mgPiezas >= 0 ? "#16A34A" : "#DC2626", Negrita: false, Separador: false));
+        FilasCotizacion.Add(new("Ganancia estimada", M(mgReal), mgReal >= 0 ? "#16A34A" : "#DC2626", Negrita: true, Separador: true));
         // Siempre se calcula; pintarlo o no depende de la vista.
         SaldoPendienteEntrega = Math.Max(0, dev.CostoReparacion + totalPiezasCliente - Cliente!.SaldoAbonado);
         OnPropertyChanged(nameof(Simbolo));

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelriVik.Core.Models;
-using PelriVik.Core.Services;
 using PelriVik.Windows.App.Services;
 using System.Globalization;
 
@@ -25,9 +24,9 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
             _config?.PreciosIncluyenImpuesto ?? false, _config?.PoliticaGarantia ?? string.Empty,
             logo, redes, _config?.TicketCotizacionDesglosada ?? true, ConfiguracionLocal.TextoIntroSocial,
             _config?.TicketAncho ?? "80mm",
-            incluirGarantia: _config?.TicketIncluirGarantia ?? true,
-            incluirEnNota: _config?.NotaIncluirGarantia ?? true,
-            gracias: _config?.TicketGracias ?? string.Empty);
+            GarantiaEnTicket: _config?.TicketIncluirGarantia ?? true,
+            GarantiaEnNota: _config?.NotaIncluirGarantia ?? true,
+            TicketGracias: _config?.TicketGracias ?? string.Empty);
         return _datosEmpresa;
     }
 
@@ -50,9 +49,12 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
         var cliente = Cliente;
         var tipoBloqueo = TipoBloqueo;
         var firma = FirmaPng;
+        // El código de seguimiento sólo sale en la nota cuando la orden lo muestra (TieneCodigoSeguimiento).
+        var codigo = TieneCodigoSeguimiento ? dispositivo.CodigoSeguimiento ?? "" : "";
+        var enlace = EnlaceActual();
         // Snapshot the bound properties into locals before Task.Run, so the background render
         // never reads view-model state that the UI thread may change meanwhile.
-        var ruta = await Task.Run(() => DocumentosOrden.NotaRecepcion(dispositivo, cliente, tipoBloqueo, fotos, firma, empresa));
+        var ruta = await Task.Run(() => DocumentosOrden.NotaRecepcion(dispositivo, cliente, tipoBloqueo, fotos, firma, empresa, codigo, enlace));
         MostrarDocumento(ruta, "Nota de recepción");
     }, "No se pudo generar la nota de recepción");
 

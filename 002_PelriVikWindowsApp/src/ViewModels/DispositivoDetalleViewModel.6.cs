@@ -10,19 +10,6 @@ namespace PelriVik.Windows.App.ViewModels;
 /// </summary>
 public sealed partial class DispositivoDetalleViewModel : ObservableObject
 {
-    /// <summary>
-    /// Colores del chip de estado por código de estado.
-    /// </summary>
-    private static readonly IReadOnlyDictionary<string, string> ColoresEstado = new Dictionary<string, string>
-    {
-        ["RECIBIDO"] = "#0A84FF",
-        ["DIAGNOSTICO"] = "#FF9F0A",
-        ["REPARANDO"] = "#8B5CF6",
-        ["TERMINADO"] = "#30D158",
-        ["ENTREGADO"] = "#6B7280",
-        ["SIN_REPARACION"] = "#FF3B30"
-    };
-
     /// <summary>Quita la pieza de la orden, recarga la lista y notifica el cambio del dispositivo.</summary>
     [RelayCommand]
     private void QuitarPieza(PiezaOrden? pieza)

@@ -1,9 +1,7 @@
-using System.Windows.Forms;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelriVik.Core.Models;
-using PelriVik.Core.Services;
 
 namespace PelriVik.Windows.App.ViewModels;
 

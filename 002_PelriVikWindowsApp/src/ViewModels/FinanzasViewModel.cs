@@ -551,9 +551,9 @@ public sealed partial class FinanzasViewModel : ObservableObject
             // session opens at zero.
             await _caja.CerrarSesionYAbrirNuevaAsync(
                 sessionId: EstadoCierre.SessionId,
-                closingAmount: conteo,
-                nextOpeningAmount: 0,
-                notes: CorteObservaciones.Trim());
+                efectivoContado: conteo,
+                openingAmountNuevaSesion: 0,
+                observaciones: CorteObservaciones.Trim());
 
             // Persistir el corte.
             var corte = new CorteCaja

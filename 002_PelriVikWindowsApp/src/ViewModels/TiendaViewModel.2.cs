@@ -722,7 +722,7 @@ public sealed partial class TiendaViewModel : ObservableObject, IReceptorEscaner
                 lineas.Select(l => new DocumentosOrden.ItemRecibo(l.Producto.Nombre, l.Cantidad, l.Producto.PrecioVenta)).ToList(),
                 TaxCalculator.Calcular(Math.Max(0, subtotal - desc), _config?.ImpuestoPorcentaje ?? string.Empty,
                     _config?.PreciosIncluyenImpuesto ?? false).Subtotal,
-                desc, impuesto, total, datos, recibido, cambio, esCredito: aCredito);
+                desc, impuesto, total, datos, recibido, cambio, aCredito: aCredito);
 
             // The cart is only cleared when everything succeeded. On an exception it stays intact
             // so the user can retry. Note that parts of the sale may already be recorded by then.
@@ -782,14 +782,14 @@ public sealed partial class TiendaViewModel : ObservableObject, IReceptorEscaner
         _config ??= await _empresa.ObtenerConfigAsync();
         var redes = await _empresa.ListarRedesSocialesAsync();
         // The logo is scaled to 300 and trimmed of white before being put into the receipt data.
-        var logo = ImagenHelper.APng(await _empresa.DescargarLogoAsync(_config?.LogoPath), 300, recortarBlanco: true);
+        var logo = ImagenHelper.APngRecortado(await _empresa.DescargarLogoAsync(_config?.LogoPath), 300);
         _datosEmpresa = new DatosEmpresaDocumento(
             _config?.Nombre ?? "PelriVik", _config?.Moneda ?? "MXN",
             _config?.ImpuestoNombre ?? string.Empty, _config?.ImpuestoPorcentaje ?? string.Empty,
             _config?.PreciosIncluyenImpuesto ?? false,
             _config?.PoliticaGarantia ?? string.Empty, logo, redes,
-            mostrarIntro: true, ConfiguracionLocal.TextoIntroSocial, _config?.TicketAncho ?? "80mm",
-            terminosAceptacion: true, mostrarRedes: true, gracias: _config?.TicketGracias ?? string.Empty);
+            CotizacionDesglosada: true, ConfiguracionLocal.TextoIntroSocial, _config?.TicketAncho ?? "80mm",
+            GarantiaEnTicket: true, GarantiaEnNota: true, TicketGracias: _config?.TicketGracias ?? string.Empty);
         return _datosEmpresa;
     }
 
@@ -942,7 +942,7 @@ public sealed partial class TiendaViewModel : ObservableObject, IReceptorEscaner
             var path = DocumentosOrden.ReciboVenta(v.Id ?? 0, item.Fecha,
                 item.Cliente == "Venta sin cliente" ? null : item.Cliente,
                 item.Datos.Items.Select(i => new DocumentosOrden.ItemRecibo(i.NombreAccesorio, i.Cantidad, i.PrecioUnitario)).ToList(),
-                v.Subtotal, v.Descuento, v.Impuesto, v.Total, datos, esCredito: item.EsCredito);
+                v.Subtotal, v.Descuento, v.Impuesto, v.Total, datos, aCredito: item.EsCredito);
             ImprimirOAbrir(path, $"Recibo de venta {v.Id}");
         }
         catch (Exception ex) { ErrorMessage = $"No se pudo generar el recibo: {ex.Message}"; }

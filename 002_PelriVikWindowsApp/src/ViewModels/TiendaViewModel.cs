@@ -9,7 +9,6 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelriVik.Core.Models;
-using PelriVik.Core.Services;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
 using WpfMessageBox = System.Windows.MessageBox;

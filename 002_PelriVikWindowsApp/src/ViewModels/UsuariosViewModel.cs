@@ -72,8 +72,8 @@ public sealed class UsuarioFila
     /// <summary>El dueño no se toca: no lo desactiva ni le cambia el rol.</summary>
     public bool EsPropietario => Usuario.Rol == "PROPIETARIO";
 
-    /// <summary>True si se puede editar (el dueño no).</summary>
-    public bool Editable => !EsPropietario;
+    /// <summary>True si se puede editar (el dueño no, ni quien está fuera de la licencia).</summary>
+    public bool Editable => !EsPropietario && !FueraDeLicencia;
 
     /// <summary>
     /// La licencia paga tiene un tope de usuarios. Este está <b>fuera</b> de ese tope:
@@ -159,4 +159,6 @@ public sealed partial class PermisoFila : ObservableObject
     /// Starts true; when false the checkbox is locked even though Activo still holds its value.
     /// </summary>
     [ObservableProperty] private bool _editable = true;
+
+    public bool Bloqueado => !Editable;
 }

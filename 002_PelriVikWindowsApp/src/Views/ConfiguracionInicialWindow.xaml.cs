@@ -77,8 +77,8 @@ namespace PelriVik.Windows.App.Views
                     negocio = Negocio.Text.Trim(),
                     nombre = Nombre.Text.Trim(),
                     apellido = Apellido.Text.Trim(),
-                    usuario = Usuario.Text.Trim(),
-                    contrasena = Contrasena.Password,
+                    correo = Usuario.Text.Trim(),
+                    password = Contrasena.Password,
                 });
                 if (!resp.IsSuccessStatusCode)
                 {

@@ -104,4 +104,41 @@ public partial class FormularioWindow : Wpf.Ui.Controls.FluentWindow
         /// superseded window never opens.
         /// </summary>
         internal void Mostrar() { if (enlace.ventana == nueva) nueva.ShowDialog(); } }
+
+    private sealed partial class EnlaceFormulario
+    {
+        /// <summary>
+        /// Sigue a <c>MostrandoFormulario</c>: al pasar a true (y sin ventana abierta) crea la ventana con el
+        /// formulario y su pie, y la muestra como diálogo; al pasar a false cierra la que esté abierta.
+        /// </summary>
+        internal void aqn()
+        {
+            if (vm is null) return;
+            if (vm.MostrandoFormulario && ventana is null)
+            {
+                var nueva = new FormularioWindow { Owner = System.Windows.Window.GetWindow(vista), Width = ancho, DataContext = vm };
+                if (alto is { } a) nueva.Height = a; else nueva.SizeToContent = System.Windows.SizeToContent.Height;
+                // El título sigue al vm: el mismo formulario sirve para alta y edición.
+                nueva.SetBinding(TitleProperty, new System.Windows.Data.Binding(nameof(IFormularioDialogo.TituloFormulario)));
+                nueva.TituloEncabezado.SetBinding(System.Windows.Controls.TextBlock.TextProperty,
+                    new System.Windows.Data.Binding(nameof(IFormularioDialogo.TituloFormulario)));
+                var glyph = Formulario.GetGlyph(formulario);
+                nueva.GlyphEncabezado.Text = glyph;
+                if (string.IsNullOrEmpty(glyph)) nueva.IconoEncabezado.Visibility = System.Windows.Visibility.Collapsed;
+                var subtitulo = Formulario.GetSubtitulo(formulario);
+                nueva.SubtituloEncabezado.Text = subtitulo;
+                if (string.IsNullOrEmpty(subtitulo)) nueva.SubtituloEncabezado.Visibility = System.Windows.Visibility.Collapsed;
+                nueva.Contenedor.Content = formulario;
+                nueva.Pie.Content = pie;
+                if (pie is null) nueva.BarraPie.Visibility = System.Windows.Visibility.Collapsed;
+                else AgrandarBotones(pie);
+                ventana = nueva;
+                var cierre = new CierreFormulario { nueva = nueva, dueño = vm, enlace = this };
+                nueva.Closed += cierre.AlCerrar;
+                // ShowDialog bloquea: se deja para después de que termine el cambio de propiedad en curso.
+                nueva.Dispatcher.BeginInvoke(new Action(cierre.Mostrar));
+            }
+            else if (!vm.MostrandoFormulario && ventana is not null) ventana.Close();
+        }
+    }
 }
