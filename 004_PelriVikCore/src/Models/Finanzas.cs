@@ -2,14 +2,6 @@ using PelriVik.Core.Repositories;
 
 namespace PelriVik.Core.Models;
 
-public enum PeriodoFinanzas
-{
-    Dia,
-    Semana,
-    Mes,
-    Rango
-}
-
 public static class PeriodoFinanzasExtensions
 {
     /// <summary>

@@ -307,6 +307,72 @@ public sealed class TablaSync<T> : ITablaSync where T : BaseModel, new()
         }
     }
 
+    // ------------------------------------------------------------ subida
+
+    /// <summary>
+    /// Sube la fila de la clave. La borrada en local se borra en el servidor; la que solo tiene
+    /// Id temporal se inserta, salvo que una subida anterior ya haya llegado (se encuentra por
+    /// su sync_id); la que tiene Id real se actualiza, y se vuelve a crear si ya no está.
+    /// Devuelve el Id temporal y el real para que las tablas hijas corrijan sus FK.
+    /// </summary>
+    public async Task<ResultadoSubida> SubirAsync(Client client, BaseLocal db, string clave)
+    {
+        FilaLocal? fila = db.PorClave(Tabla, clave);
+        if (fila is null)
+        {
+            db.QuitarDeCola(Tabla, clave);
+            return new ResultadoSubida(null, null);
+        }
+
+        if (fila.Borrado)
+        {
+            await client.Postgrest.Table<T>().Filter("id", Operator.Equals, fila.Id!.Value).Delete().ConfigureAwait(false);
+            db.ConfirmarBorrado(Tabla, clave);
+            return new ResultadoSubida(null, null);
+        }
+
+        T modelo = Deserializar(fila.Json);
+        ActualizarIds(db, modelo);
+        TraducirFks(db, modelo, lanzar: true);
+
+        // Una subida anterior pudo llegar al servidor sin que llegara su respuesta.
+        if (_id(modelo) is not > 0 && _syncId(modelo) is { Length: > 0 } syncId
+            && (await client.Postgrest.Table<T>().Filter("sync_id", Operator.Equals, syncId).Get()
+                .ConfigureAwait(false)).Models.FirstOrDefault() is { } previa)
+        {
+            _fijarId(modelo, _id(previa));
+        }
+
+        ModeledResponse<T> respuesta = _id(modelo) is > 0
+            ? await client.Postgrest.Table<T>().Update(modelo).ConfigureAwait(false)
+            : await client.Postgrest.Table<T>().Insert(modelo).ConfigureAwait(false);
+        if (respuesta.Models.Count == 0)
+        {
+            // La fila ya no estaba en el servidor: se vuelve a crear.
+            respuesta = await client.Postgrest.Table<T>().Insert(modelo).ConfigureAwait(false);
+        }
+
+        T subido = respuesta.Models[0];
+        SumarStockPendiente(db, subido);
+        long? idReal = _id(subido);
+        db.MarcarSubida(Tabla, clave, fila.Version, idReal, Serializar(subido), json =>
+        {
+            T local = Deserializar(json);
+            _fijarId(local, idReal);
+            TraducirFks(db, local, lanzar: false);
+            return Serializar(local);
+        });
+
+        // Sin sync_id la clave sale del Id, así que con el Id real cambia.
+        string claveNueva = Clave(subido);
+        if (claveNueva != clave)
+        {
+            db.CambiarClave(Tabla, clave, claveNueva);
+        }
+
+        return new ResultadoSubida(fila.Id is < 0 ? fila.Id : null, idReal);
+    }
+
     // ------------------------------------------------------------ descarga
 
     public Task<int> DescargarAsync(Client client, BaseLocal db, bool completo) =>

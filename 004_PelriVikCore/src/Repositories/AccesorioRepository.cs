@@ -44,8 +44,8 @@ public sealed class AccesorioRepository
     /// </summary>
     public static readonly TablaSync<Accesorio> Sync = new TablaSync<Accesorio>(
         tabla: "accesorios",
-        getId: a => a.Id, setId: (a, id) => a.Id = id,
-        getSyncId: a => a.SyncId, getUpdatedAt: a => a.UpdatedAt)
+        id: a => a.Id, fijarId: (a, id) => a.Id = id,
+        syncId: a => a.SyncId, updatedAt: a => a.UpdatedAt)
     .ConStock(a => a.Stock, (a, v) => a.Stock = v);
 
     public async Task<List<Accesorio>> ListarAsync()

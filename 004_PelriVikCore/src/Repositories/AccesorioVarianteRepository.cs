@@ -24,8 +24,8 @@ public sealed class AccesorioVarianteRepository
 
     public static readonly TablaSync<AccesorioVariante> Sync = new TablaSync<AccesorioVariante>(
         tabla: "accesorio_variantes",
-        getId: v => v.Id, setId: (v, id) => v.Id = id,
-        getSyncId: v => v.SyncId, getUpdatedAt: v => v.UpdatedAt)
+        id: v => v.Id, fijarId: (v, id) => v.Id = id,
+        syncId: v => v.SyncId, updatedAt: v => v.UpdatedAt)
     .ConFk("accesorios", v => v.AccesorioId, (v, id) => v.AccesorioId = id ?? 0)
     .ConStock(v => v.Stock, (v, s) => v.Stock = s);
 

@@ -163,7 +163,7 @@ public sealed class CajaRepository
     /// el catálogo local es la fuente de verdad del cobro, el transporte lo lleva al
     /// servidor. Abre la sesión si no hay ninguna, como el flujo de "Abrir caja".</summary>
     internal async Task<CashMovement> AgregarMovimientoLocalAsync(string type, string? paymentMethod,
-        double amount, long? referenceId, string? nota, string userId)
+        double amount, long? referenceId, string? nota = null, string userId = "default")
     {
         // Opens a session with an opening amount of 0 when none is open. The movement always gets
         // a session.
@@ -325,13 +325,4 @@ public sealed class CajaRepository
         // not the counted cash.
         return await AbrirSesionAsync(openingAmountNuevaSesion, userId);
     }
-}
-
-/// <summary>Totales de una caja divididos por medio de pago.</summary>
-public sealed class TotalesPorMetodo
-{
-    public double IngresosEfectivo { get; init; }
-    public double IngresosNoEfectivo { get; init; }
-    public double GastosEfectivo { get; init; }
-    public double GastosNoEfectivo { get; init; }
 }

@@ -17,11 +17,11 @@ public sealed class CompraRepository
     /// rows and UpdatedAt used to compare versions.
     /// </summary>
     public static readonly TablaSync<Compra> Sync = new(
-        remota: "compras",
+        tabla: "compras",
         id: c => c.Id,
         fijarId: (c, id) => c.Id = id,
-        sync: c => c.SyncId,
-        cuando: c => c.UpdatedAt);
+        syncId: c => c.SyncId,
+        updatedAt: c => c.UpdatedAt);
 
     public const string Tabla = "compras";
 

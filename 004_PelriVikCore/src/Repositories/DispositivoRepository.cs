@@ -20,10 +20,10 @@ public sealed class DispositivoRepository
     /// </summary>
     public static readonly TablaSync<Dispositivo> Sync = new TablaSync<Dispositivo>(
             tabla: Tabla,
-            obtenerId: d => d.Id,
-            asignarId: (d, id) => d.Id = id,
-            obtenerSyncId: d => d.SyncId,
-            actualizadoEn: d => d.UpdatedAt)
+            id: d => d.Id,
+            fijarId: (d, id) => d.Id = id,
+            syncId: d => d.SyncId,
+            updatedAt: d => d.UpdatedAt)
         .ConFk("clientes", d => d.ClienteId, (d, id) => d.ClienteId = id.GetValueOrDefault())
         .ConFk("dispositivos", d => d.OtOrigenId, (d, id) => d.OtOrigenId = id);
 

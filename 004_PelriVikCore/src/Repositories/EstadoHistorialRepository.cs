@@ -16,10 +16,10 @@ public sealed class EstadoHistorialRepository
 
     public static readonly TablaSync<EstadoHistorial> Sync = new TablaSync<EstadoHistorial>(
             tabla: Tabla,
-            obtenerId: h => h.Id,
-            asignarId: (h, id) => h.Id = id,
-            obtenerSyncId: h => h.SyncId,
-            actualizadoEn: h => h.UpdatedAt)
+            id: h => h.Id,
+            fijarId: (h, id) => h.Id = id,
+            syncId: h => h.SyncId,
+            updatedAt: h => h.UpdatedAt)
         .ConFk("dispositivos", h => h.DispositivoId, (h, id) => h.DispositivoId = id.GetValueOrDefault());
 
     private readonly AccesoLocal _local;

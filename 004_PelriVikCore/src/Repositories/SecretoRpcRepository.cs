@@ -17,7 +17,7 @@ public sealed class SecretoRpcRepository
     public async Task<(string user, string password)?> ObtenerAsync(long passwordCardId)
     {
         var response = await _client.Postgrest.Rpc("pelrivik_get_secreto",
-            new { p_password_card_id = passwordCardId });
+            new { p_password_card_remote_id = passwordCardId });
         // An empty body or an empty JSON array both mean the card has no stored secret.
         string? contenido = response.Content?.Trim();
         if (string.IsNullOrEmpty(contenido) || contenido == "[]") return null;
@@ -32,15 +32,15 @@ public sealed class SecretoRpcRepository
         string? syncId = null, string? empresaId = null)
         => _client.Postgrest.Rpc("pelrivik_upsert_secreto", new
         {
-            p_password_card_id = passwordCardId,
+            p_password_card_remote_id = passwordCardId,
             p_usuario = usuario,
-            p_password = contrasenaPlana,
+            p_contrasena = contrasenaPlana,
             p_sync_id = syncId,
             p_empresa_id = empresaId
         });
 
     public Task EliminarAsync(long passwordCardId)
-        => _client.Postgrest.Rpc("pelrivik_delete_secreto", new { p_password_card_id = passwordCardId });
+        => _client.Postgrest.Rpc("pelrivik_delete_secreto", new { p_password_card_remote_id = passwordCardId });
 
     /// <summary>Fila que devuelve pelrivik_get_secreto.</summary>
     private sealed class SecretoResult

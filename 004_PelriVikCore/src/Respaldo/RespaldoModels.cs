@@ -17,7 +17,7 @@ public enum ModuloRespaldo
 public enum ModoImportacion
 {
     /// <summary>Omite el registro si ya existe.</summary>
-    EvitarDuplicados,
+    Fusionar,
 
     /// <summary>Inserta el registro aunque ya exista uno parecido.</summary>
     Duplicar
