@@ -377,3 +377,17 @@ public sealed class MonedaMxConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
+
+/// <summary>
+/// Clave de un recurso de la app (p. ej. "Fs.Glyph.Devices", la que da KpiReporte.ClaveGlyph) →
+/// el recurso. Una clave vacía o que no existe no da valor.
+/// </summary>
+public sealed class RecursoPorClaveConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        (value is string { Length: > 0 } clave ? Application.Current?.TryFindResource(clave) : null)
+        ?? DependencyProperty.UnsetValue;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}

@@ -330,6 +330,30 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
 
     public bool TieneFirma => FirmaImagen is not null;
 
+    // Las propiedades calculadas siguen a los datos de los que salen: la orden, el cliente, los
+    // montos del cobro y de la devolución, la cotización y las opciones de la etiqueta.
+    partial void OnDispositivoChanged(Dispositivo value)
+    {
+        foreach (var n in new[] { nameof(Titulo), nameof(EstadoEtiqueta), nameof(PuedeEditar), nameof(EsEntregado), nameof(TicketDisponible),
+                     nameof(PuedeAbrirGarantia), nameof(EsOrdenGarantia), nameof(DatosEquipo), nameof(DatosOrden), nameof(ColorEstado), nameof(EstadosChips) })
+            OnPropertyChanged(n);
+    }
+    partial void OnClienteChanged(Cliente value) { OnPropertyChanged(nameof(TextoSaldoAFavor)); OnPropertyChanged(nameof(TextoAnticipoDe)); }
+    partial void OnMontoEfectivoChanged(string value) => RecalcularCobro();
+    partial void OnMontoDigitalChanged(string value) => RecalcularCobro();
+    partial void OnUsarPuntosEntregaChanged(bool value) => RecalcularCobro();
+    partial void OnAnticipoDisponibleChanged(double value) => OnPropertyChanged(nameof(TextoAnticipoDisponible));
+    partial void OnMontoDevolucionChanged(string value) => RefrescarDevolucion();
+    partial void OnDevolverSiChanged(bool value) => RefrescarDevolucion();
+    partial void OnDevolverNoChanged(bool value) => RefrescarDevolucion();
+    partial void OnDevolverEnEfectivoChanged(bool value) { OnPropertyChanged(nameof(DevolverEnDigital)); RefrescarDevolucion(); }
+    partial void OnManoObraCotizacionChanged(string value) => RecalcularTotalCotizacion();
+    partial void OnPiezasCotizacionChanged(string value) => RecalcularTotalCotizacion();
+    partial void OnFormatoEtiquetaChanged(FormatoEtiquetaEquipo value) { OnPropertyChanged(nameof(AltoVistaEtiqueta)); ActualizarVistaEtiqueta(); }
+    partial void OnEtiquetaBlancoNegroChanged(bool value) => ActualizarVistaEtiqueta();
+    partial void OnMostrarCredencialChanged(bool value) => OnPropertyChanged(nameof(CredencialMostrada));
+    partial void OnFirmaImagenChanged(BitmapImage? value) => OnPropertyChanged(nameof(TieneFirma));
+
     /// <summary>
     /// Ruta local del PNG de firma de la orden; null si la orden no tiene SyncId.
     /// </summary>

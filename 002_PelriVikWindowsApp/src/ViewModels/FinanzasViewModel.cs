@@ -315,7 +315,9 @@ public sealed partial class FinanzasViewModel : ObservableObject
     [ObservableProperty] private string _formGastoMetodoPago = "CASH";
     [ObservableProperty] private string _formGastoDescripcion = "";
 
-    public static IReadOnlyList<(string Id, string Nombre)> CategoriasGastoDisponibles => CategoriasGasto.Todas;
+    // Como Opcion (propiedades), porque el ComboBox no enlaza los campos de una tupla.
+    public static IReadOnlyList<Opcion> CategoriasGastoDisponibles { get; } =
+        [.. CategoriasGasto.Todas.Select(c => new Opcion(c.Valor, c.Etiqueta))];
 
     [RelayCommand]
     private void AbrirDialogoGasto()
