@@ -83,6 +83,8 @@ public partial class MainWindow : Window
             WindowStartupLocation = IsVisible ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
         };
         detalle.CerrarSolicitado += (_, _) => ventana.Close();
+        // El formulario de edición vive en la vista de órdenes: se muestra la sección para que lo abra.
+        detalle.EditarSolicitado += (_, _) => _vm?.MostrarDispositivosCommand.Execute(null);
         ventana.Closed += (_, _) => detalle.NotificarCerrado();
         ventana.Show();
     }
