@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using PelriVik.Diagnostico.Adb;
 using PelriVik.Diagnostico.Fastboot;
 using PelriVik.Diagnostico.Herramientas;
@@ -42,16 +43,9 @@ public sealed class DiagnosticoUsbTests : IDisposable
         Directory.Delete(_carpetaRegistro, recursive: true);
     }
 
-    /// <summary>La carpeta stubs/platform-tools del repositorio.</summary>
-    private static string CarpetaSimulada()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            string carpeta = Path.Combine(dir.FullName, "stubs", "platform-tools");
-            if (File.Exists(Path.Combine(carpeta, "adb.exe"))) return carpeta;
-        }
-        throw new DirectoryNotFoundException("No se encontró stubs/platform-tools.");
-    }
+    /// <summary>La carpeta stubs/platform-tools del repositorio, junto a la de este archivo.</summary>
+    private static string CarpetaSimulada([CallerFilePath] string archivo = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(archivo)!, "..", "..", "stubs", "platform-tools"));
 
     /// <summary>Lo que hace LocalizarHerramientasAsync del ViewModel con el resultado del localizador.</summary>
     private async Task<PlatformTools> LocalizarAsync(LocalizadorPlatformTools localizador, string? ruta)

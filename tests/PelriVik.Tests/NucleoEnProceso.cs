@@ -1,7 +1,3 @@
-using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using PelriVik.Core;
 using PelriVik.Core.Auth;
@@ -10,7 +6,6 @@ using PelriVik.Core.Offline;
 using PelriVik.Core.Realtime;
 using PelriVik.Core.Repositories;
 using PelriVik.Core.Respaldo;
-using PelriVik.LC.Servidor;
 using Xunit;
 
 namespace PelriVik.Tests;
@@ -22,9 +17,6 @@ namespace PelriVik.Tests;
 /// </summary>
 public sealed class NucleoEnProceso : IAsyncLifetime
 {
-    public const string Correo = "dueno@taller.test";
-    public const string Contrasena = "secreto123";
-
     /// <summary>
     /// Core guarda su base local y sus cachés en LocalApplicationData, y los contadores de
     /// códigos en ApplicationData, sin ofrecer otra carpeta; en Linux .NET las toma de
@@ -44,12 +36,8 @@ public sealed class NucleoEnProceso : IAsyncLifetime
         };
     }
 
-    /// <summary>La carpeta de datos del servidor.</summary>
-    private readonly string _carpeta = Path.Combine(Raiz, "lc_" + Guid.NewGuid().ToString("N"));
-    private ServidorLC? _servidor;
-
-    public int Puerto { get; private set; }
-    public string Url => $"http://127.0.0.1:{Puerto}";
+    /// <summary>El servidor LC, que las pruebas apagan y vuelven a encender.</summary>
+    public ServidorEnProceso Servidor { get; } = new();
 
     public SupabaseClientProvider Proveedor { get; private set; } = null!;
     public AuthService Auth { get; private set; } = null!;
@@ -86,18 +74,10 @@ public sealed class NucleoEnProceso : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var sonda = new TcpListener(IPAddress.Loopback, 0);
-        sonda.Start();
-        Puerto = ((IPEndPoint)sonda.LocalEndpoint).Port;
-        sonda.Stop();
-        await EncenderServidorAsync();
-        await PedirAsync(HttpMethod.Post, "/lc/v1/configurar", new JsonObject
-        {
-            ["negocio"] = "Taller Norte", ["nombre"] = "Ana", ["apellido"] = "Ruiz",
-            ["correo"] = Correo, ["password"] = Contrasena
-        });
+        await Servidor.InitializeAsync();
+        (await Servidor.Configurar()).EnsureSuccessStatusCode();
 
-        var config = new SupabaseConfig { Url = Url, AnonKey = "pelrivik-lc" };
+        var config = new SupabaseConfig { Url = Servidor.Url, AnonKey = "pelrivik-lc" };
         Proveedor = new SupabaseClientProvider(config, new PersistenciaSesion());
         await Proveedor.InitializeAsync();
         Monitor = new MonitorConexion(config.Url, config.AnonKey);
@@ -149,7 +129,7 @@ public sealed class NucleoEnProceso : IAsyncLifetime
         EscuchaChat = new EscuchaChat(Proveedor, Sesion, Monitor);
         Remisiones = new RemisionRepository(Proveedor, Auth, Ventas, Accesorios, Variantes, Piezas);
 
-        await Auth.SignInWithEmailAsync(Correo, Contrasena);
+        await Auth.SignInWithEmailAsync(ServidorEnProceso.Correo, ServidorEnProceso.Contrasena);
         Motor.Iniciar();
     }
 
@@ -165,20 +145,7 @@ public sealed class NucleoEnProceso : IAsyncLifetime
         Sesion.Dispose();
         Monitor.Dispose();
         Vigilante.Dispose();
-        if (_servidor is not null) await ApagarServidorAsync();
-    }
-
-    /// <summary>Enciende el servidor sobre la misma carpeta y el mismo puerto.</summary>
-    public async Task EncenderServidorAsync()
-    {
-        _servidor = new ServidorLC(_carpeta, Puerto);
-        await _servidor.IniciarAsync();
-    }
-
-    public async Task ApagarServidorAsync()
-    {
-        await _servidor!.DisposeAsync();
-        _servidor = null;
+        await Servidor.DisposeAsync();
     }
 
     /// <summary>
@@ -187,13 +154,7 @@ public sealed class NucleoEnProceso : IAsyncLifetime
     /// </summary>
     public async Task<string> PedirAsync(HttpMethod metodo, string ruta, JsonNode? cuerpo = null)
     {
-        using var http = new HttpClient();
-        using var pedido = new HttpRequestMessage(metodo, Url + ruta);
-        if (cuerpo is not null)
-            pedido.Content = new StringContent(cuerpo.ToJsonString(), Encoding.UTF8, "application/json");
-        if (Proveedor?.Client.Auth.CurrentSession?.AccessToken is { } token)
-            pedido.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        var r = await http.SendAsync(pedido);
+        var r = await Servidor.Enviar(metodo, ruta, Proveedor.Client.Auth.CurrentSession?.AccessToken, cuerpo);
         return await r.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
     }
 

@@ -22,7 +22,7 @@ public sealed class NucleoSyncTests(NucleoEnProceso f)
         try
         {
             await n.Motor.SincronizarAsync();
-            await n.ApagarServidorAsync();
+            await n.Servidor.ApagarAsync();
             await n.Monitor.VerificarAsync();
             Assert.False(n.Motor.EnLinea);
 
@@ -32,7 +32,7 @@ public sealed class NucleoSyncTests(NucleoEnProceso f)
             Assert.StartsWith($"FS-{DateTime.Now:yyyyMMdd}-", orden.NumeroOrden);
             Assert.Equal(2, n.Motor.Pendientes);
 
-            await n.EncenderServidorAsync();
+            await n.Servidor.EncenderAsync();
             await n.Monitor.VerificarAsync();
             await n.Motor.SincronizarAsync();
 
@@ -69,7 +69,7 @@ public sealed class NucleoSyncTests(NucleoEnProceso f)
     public async Task ContrasenaEquivocada_TraeElMotivoDelServidor_YNoTocaLaSesion()
     {
         var uid = f.Auth.CurrentUid;
-        var ex = await Assert.ThrowsAsync<GotrueException>(() => f.Auth.SignInWithEmailAsync(NucleoEnProceso.Correo, "otra-clave"));
+        var ex = await Assert.ThrowsAsync<GotrueException>(() => f.Auth.SignInWithEmailAsync(ServidorEnProceso.Correo, "otra-clave"));
 
         Assert.Equal(400, ex.StatusCode);
         Assert.Contains("invalid_credentials", ex.Content);

@@ -32,7 +32,7 @@ public sealed class NucleoTests(NucleoEnProceso f)
             "/auth/v1/token?grant_type=refresh_token", new JsonObject { ["refresh_token"] = renovacion }));
         Assert.Equal(HttpStatusCode.BadRequest, gastada.StatusCode);
 
-        await f.Auth.SignInWithEmailAsync(NucleoEnProceso.Correo, NucleoEnProceso.Contrasena);
+        await f.Auth.SignInWithEmailAsync(ServidorEnProceso.Correo, ServidorEnProceso.Contrasena);
         Assert.Equal(uid, f.Auth.CurrentUid);
         Assert.True(await f.Sesion.AsegurarVigenteAsync());
         Assert.Equal("PROPIETARIO", (await f.Usuarios.ObtenerActualAsync())!.Rol);
@@ -260,7 +260,7 @@ public sealed class NucleoTests(NucleoEnProceso f)
     [Fact]
     public async Task Usuarios_PermisosPorRol_YAltaLimitadaPorLaPrueba()
     {
-        Assert.Contains(await f.Usuarios.ListarAsync(), u => u.Correo == NucleoEnProceso.Correo && u.Rol == "PROPIETARIO");
+        Assert.Contains(await f.Usuarios.ListarAsync(), u => u.Correo == ServidorEnProceso.Correo && u.Rol == "PROPIETARIO");
 
         await f.Usuarios.ReemplazarPermisosRolAsync("TECNICO", ["VER_ORDENES", "VER_CLIENTES", "VER_ORDENES"]);
         Assert.Equal(["VER_CLIENTES", "VER_ORDENES"], (await f.Usuarios.PermisosDeRolAsync("TECNICO")).Order());
@@ -287,7 +287,7 @@ public sealed class NucleoTests(NucleoEnProceso f)
             await f.PedirAsync(HttpMethod.Post, "/rest/v1/chat_mensajes", new JsonObject
             {
                 ["empresa_id"] = await f.Auth.ObtenerEmpresaIdActualAsync(), ["de_correo"] = otro,
-                ["de_nombre"] = "Tomás", ["para_correo"] = NucleoEnProceso.Correo, ["texto"] = "¿Ya quedó el A10?"
+                ["de_nombre"] = "Tomás", ["para_correo"] = ServidorEnProceso.Correo, ["texto"] = "¿Ya quedó el A10?"
             });
             await aviso.Task.WaitAsync(TimeSpan.FromSeconds(20));
         }

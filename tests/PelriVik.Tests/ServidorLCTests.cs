@@ -22,15 +22,29 @@ public sealed class ServidorEnProceso : IAsyncLifetime
 
     public HttpClient Http { get; private set; } = null!;
 
+    public string Url => Http.BaseAddress!.GetLeftPart(UriPartial.Authority);
+
     public async Task InitializeAsync()
     {
         var sonda = new TcpListener(IPAddress.Loopback, 0);
         sonda.Start();
         int puerto = ((IPEndPoint)sonda.LocalEndpoint).Port;
         sonda.Stop();
-        _servidor = new ServidorLC(_carpeta, puerto);
-        await _servidor.IniciarAsync();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{puerto}") };
+        await EncenderAsync();
+    }
+
+    /// <summary>Enciende el servidor sobre la misma carpeta y el mismo puerto.</summary>
+    public async Task EncenderAsync()
+    {
+        _servidor = new ServidorLC(_carpeta, Http.BaseAddress!.Port);
+        await _servidor.IniciarAsync();
+    }
+
+    public async Task ApagarAsync()
+    {
+        await _servidor!.DisposeAsync();
+        _servidor = null;
     }
 
     public async Task DisposeAsync()
@@ -38,7 +52,7 @@ public sealed class ServidorEnProceso : IAsyncLifetime
         Http.Dispose();
         if (_servidor != null)
         {
-            await _servidor.DisposeAsync();
+            await ApagarAsync();
         }
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(_carpeta, true);

@@ -105,19 +105,15 @@ public sealed class VentaRepository
 
         if (sumarStock)
         {
-            var accesorios = AccesorioRepository.Sync.Todos(db);
-            var variantes = AccesorioVarianteRepository.Sync.Todos(db);
             foreach (var item in ventaConItems.Items)
             {
-                if (item.VarianteId is { } vid
-                    && variantes.FirstOrDefault(v => v.Id == db.Resolver(AccesorioVarianteRepository.Tabla, vid)) is { } variante)
+                if (item.VarianteId is { } vid && AccesorioVarianteRepository.Sync.PorId(db, vid) is { } variante)
                 {
                     variante.Stock += item.Cantidad;
                     variante.UpdatedAt = ahora;
                     AccesorioVarianteRepository.Sync.GuardarLocal(db, variante);
                 }
-                else if (item.VarianteId is null
-                    && accesorios.FirstOrDefault(a => a.Id == db.Resolver(AccesorioRepository.Tabla, item.AccesorioId)) is { } accesorio)
+                else if (item.VarianteId is null && AccesorioRepository.Sync.PorId(db, item.AccesorioId) is { } accesorio)
                 {
                     accesorio.Stock += item.Cantidad;
                     accesorio.UpdatedAt = ahora;
@@ -132,9 +128,7 @@ public sealed class VentaRepository
 
         venta.DeletedAt = ahora;
         venta.UpdatedAt = ahora;
-        Sync.ActualizarIds(db, venta);
-        Sync.GuardarLocal(db, venta);
-        await _local.ConfirmarAsync();
+        await _local.GuardarAsync(Sync, venta);
     }
 
     /// <summary>Lo que pagó el cliente: subtotal menos descuento.</summary>

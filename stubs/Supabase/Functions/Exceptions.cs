@@ -6,6 +6,4 @@ public sealed class FunctionsException(string contenido, int estado)
     : Exception(contenido.Length > 0 ? contenido : $"HTTP {estado}")
 {
     public string? Content { get; } = contenido;
-
-    public int StatusCode { get; } = estado;
 }

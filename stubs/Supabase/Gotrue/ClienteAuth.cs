@@ -19,8 +19,6 @@ public sealed class Session
 {
     [JsonProperty("access_token")] public string? AccessToken { get; set; }
     [JsonProperty("refresh_token")] public string? RefreshToken { get; set; }
-    [JsonProperty("token_type")] public string? TokenType { get; set; }
-    [JsonProperty("expires_in")] public long ExpiresIn { get; set; }
     [JsonProperty("user")] public User? User { get; set; }
 }
 
