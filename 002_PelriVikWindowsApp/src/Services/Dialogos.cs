@@ -117,6 +117,8 @@ public static class Dialogos
         var lista = new ListBox { MaxHeight = 260 };
         foreach (var o in opciones) lista.Items.Add(o);
         lista.SelectedIndex = elegida;
+        // Ctrl+clic no deja la lista sin elección: quien llama lee la opción por su índice.
+        lista.SelectionChanged += (_, e) => { if (lista.SelectedIndex < 0 && e.RemovedItems.Count > 0) lista.SelectedItem = e.RemovedItems[0]; };
         return lista;
     }
 
