@@ -109,6 +109,24 @@ public sealed class DiagnosticoUsbTests : IDisposable
     }
 
     [Fact]
+    public async Task Cancelar_durante_la_estabilidad_conserva_lo_medido_y_la_marca_cancelada()
+    {
+        await LocalizarAsync(new LocalizadorPlatformTools(_ejecutor), CarpetaSimulada());
+        var d = Assert.Single((await _dispositivos.EscanearAsync()).Dispositivos);
+
+        using var cts = new CancellationTokenSource();
+        var progreso = new Progress<Progreso>(p => { if (p.Mensaje.StartsWith("Estabilidad:")) cts.Cancel(); });
+        var opciones = new OpcionesDiagnostico(true, true, true, TimeSpan.FromSeconds(30), 3, 65_536);
+        var sesion = await _proveedor.EjecutarAsync(d, opciones, progreso, cts.Token);
+
+        Assert.True(cts.IsCancellationRequested);
+        Assert.Equal(3, sesion.Comunicacion!.Exitosos);
+        Assert.True(sesion.Transferencia!.Completada);
+        Assert.True(sesion.Estabilidad!.Cancelada);
+        Assert.NotEmpty(sesion.Usb);
+    }
+
+    [Fact]
     public async Task Sin_adb_el_telefono_queda_solo_por_usb_y_el_analisis_lo_reporta()
     {
         var herramientas = await LocalizarAsync(new LocalizadorPlatformTools(_ejecutor, _ => false), CarpetaSimulada());

@@ -71,8 +71,8 @@ public sealed class ProveedorDiagnosticoUsb : IDeviceDiagnosticProvider
         progreso?.Report(new Progreso(100, "Diagnóstico terminado"));
 
         // USB devices are listed after progress reaches 100, on a pool thread, and are included
-        // even when no phone answered.
-        var dispositivos = await Task.Run(() => _usb.Listar(), ct).ConfigureAwait(false);
+        // even when no phone answered or the stability test was cancelled.
+        var dispositivos = await Task.Run(() => _usb.Listar()).ConfigureAwait(false);
         return new SesionDiagnostico(Herramientas, d, dispositivos, info, fb, com, tra, est);
     }
 
