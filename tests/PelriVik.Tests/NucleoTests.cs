@@ -135,6 +135,27 @@ public sealed class NucleoTests(NucleoEnProceso f)
     }
 
     [Fact]
+    public async Task VentaConImpuesto_EntraACajaLoCobrado_EncimaODentroDelPrecio()
+    {
+        var saldo = await f.Caja.SaldoEfectivoActualAsync();
+        // Como TiendaViewModel con IVA 16 % encima de los precios: cobró 255.20.
+        var encima = await f.Ventas.InsertarVentaConItemsAsync(new Venta { FechaVenta = Ahora(), Subtotal = 220, Total = 220, Impuesto = 35.2 }, [], "CASH");
+        Assert.Equal(saldo + 255.2, await f.Caja.SaldoEfectivoActualAsync(), 2);
+
+        await f.Empresa.ActualizarAsync(new() { ["p_precios_incluyen_impuesto"] = true });
+        try
+        {
+            // Con el IVA dentro del precio, 116 cobrados llevan 16 de impuesto.
+            await f.Ventas.InsertarVentaConItemsAsync(new Venta { FechaVenta = Ahora(), Subtotal = 116, Total = 116, Impuesto = 16 }, [], "CASH");
+            Assert.Equal(saldo + 371.2, await f.Caja.SaldoEfectivoActualAsync(), 2);
+        }
+        finally { await f.Empresa.ActualizarAsync(new() { ["p_precios_incluyen_impuesto"] = false }); }
+
+        await f.Deshacer.DeshacerAsync((await f.Ventas.ListarConItemsAsync()).Single(v => v.Venta.Id == encima.Id));
+        Assert.Equal(saldo + 116, await f.Caja.SaldoEfectivoActualAsync(), 2);
+    }
+
+    [Fact]
     public async Task Caja_MovimientosYCorte()
     {
         var saldo = await f.Caja.SaldoEfectivoActualAsync();

@@ -37,11 +37,13 @@ public sealed class VentaRepository
 
     private readonly CajaRepository _caja;
     private readonly AccesoLocal _local;
+    private readonly EmpresaRepository _empresa;
 
     public VentaRepository(SupabaseClientProvider provider, AuthService auth, CajaRepository caja, AccesoLocal local)
     {
         _caja = caja;
         _local = local;
+        _empresa = new EmpresaRepository(provider, auth, local.Motor);
     }
 
     /// <summary>Las ventas no deshechas con sus renglones, de la más nueva a la más vieja.</summary>
@@ -65,6 +67,7 @@ public sealed class VentaRepository
         var db = _local.Db;
         var ahora = AccesoLocal.Ahora();
         var empresaId = await _local.EmpresaIdAsync();
+        var cobrado = EsCredito(venta) ? 0 : await CobradoAsync(venta);
 
         venta.Id = _local.NuevoIdTemporal();
         venta.SyncId = Guid.NewGuid().ToString();
@@ -85,8 +88,8 @@ public sealed class VentaRepository
             SyncItems.GuardarLocal(db, item);
         }
 
-        if (!EsCredito(venta) && Cobrado(venta) > 0)
-            await _caja.AgregarMovimientoLocalAsync(CashMovementTypes.Sale, metodoPago, Cobrado(venta), venta.Id);
+        if (cobrado > 0)
+            await _caja.AgregarMovimientoLocalAsync(CashMovementTypes.Sale, metodoPago, cobrado, venta.Id);
 
         await _local.ConfirmarAsync();
         return Sync.Releer(db, venta);
@@ -123,7 +126,7 @@ public sealed class VentaRepository
         }
 
         if (!EsCredito(venta))
-            await _caja.RevertirMovimientoLocalAsync(CashMovementTypes.Sale, Tabla, venta.Id, Cobrado(venta),
+            await _caja.RevertirMovimientoLocalAsync(CashMovementTypes.Sale, Tabla, venta.Id, await CobradoAsync(venta),
                 venta.FechaVenta, "Venta deshecha");
 
         venta.DeletedAt = ahora;
@@ -131,8 +134,12 @@ public sealed class VentaRepository
         await _local.GuardarAsync(Sync, venta);
     }
 
-    /// <summary>Lo que pagó el cliente: subtotal menos descuento.</summary>
-    private static double Cobrado(Venta v) => Math.Round(v.Subtotal - v.Descuento, 2);
+    /// <summary>
+    /// Lo que pagó el cliente: subtotal menos descuento, más el impuesto cuando el negocio lo
+    /// cobra encima de los precios (si los precios lo incluyen, ya va en el subtotal).
+    /// </summary>
+    private async Task<double> CobradoAsync(Venta v) => Math.Round(v.Subtotal - v.Descuento
+        + (v.Impuesto > 0 && (await _empresa.ObtenerConfigAsync())?.PreciosIncluyenImpuesto != true ? v.Impuesto : 0), 2);
 
     /// <summary>Las notas con la marca de crédito por <paramref name="monto"/> al final.</summary>
     public static string ConCredito(string notas, double monto) =>
