@@ -319,8 +319,12 @@ public sealed partial class DispositivosViewModel : ObservableObject, IFormulari
         try
         {
             var clientes = await _clienteRepo.ListarAsync();
+            // Vaciar la lista suelta el cliente del formulario: se vuelve a elegir el mismo, o el de
+            // la orden en edición si se abrió antes de que la lista lo tuviera.
+            var elegido = ClienteSeleccionado?.Id ?? _dispositivoEnEdicion?.ClienteId;
             Clientes.Clear();
             foreach (var c in clientes) Clientes.Add(c);
+            ClienteSeleccionado = Clientes.FirstOrDefault(c => elegido != null && c.Id == elegido);
 
             // Technicians load before the orders, and a failure here is swallowed, so the list
             // still loads.
