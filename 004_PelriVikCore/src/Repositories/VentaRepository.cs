@@ -105,6 +105,7 @@ public sealed class VentaRepository
         var db = _local.Db;
         var ahora = AccesoLocal.Ahora();
         var venta = ventaConItems.Venta;
+        var cobrado = EsCredito(venta) ? 0 : await CobradoAsync(venta);
 
         if (sumarStock)
         {
@@ -125,8 +126,8 @@ public sealed class VentaRepository
             }
         }
 
-        if (!EsCredito(venta))
-            await _caja.RevertirMovimientoLocalAsync(CashMovementTypes.Sale, Tabla, venta.Id, await CobradoAsync(venta),
+        if (cobrado > 0)
+            await _caja.RevertirMovimientoLocalAsync(CashMovementTypes.Sale, Tabla, venta.Id, cobrado,
                 venta.FechaVenta, "Venta deshecha");
 
         venta.DeletedAt = ahora;
