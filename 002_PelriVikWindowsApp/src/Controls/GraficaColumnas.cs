@@ -413,7 +413,7 @@ namespace PelriVik.Windows.App.Controls
                 {
                     var t = GraficaDibujo.Texto(this, lbls[i], 11, Texto);
                     dc.DrawText(t, new Point(
-                        Math.Clamp(Centro(i) - t.Width / 2, 0, ActualWidth - t.Width),
+                        Math.Clamp(Centro(i) - t.Width / 2, 0, Math.Max(0, ActualWidth - t.Width)),
                         area.Bottom + 9));
                 }
             }
