@@ -636,7 +636,16 @@ public sealed partial class AccesoriosViewModel : ObservableObject, IFormularioD
                 // "already paid" leaves the cash untouched.
                 if (_metodoPagoConfirmado is { } mp && totalCosto > 0 && _caja is not null && creado.Id.HasValue)
                 {
-                    await _caja.InsertarMovimientoAsync("EXPENSE", mp, totalCosto, creado.Id.Value, nuevo.Nombre);
+                    try
+                    {
+                        await _caja.InsertarMovimientoAsync("EXPENSE", mp, totalCosto, creado.Id.Value, nuevo.Nombre);
+                    }
+                    catch (Exception exCaja)
+                    {
+                        // The item already exists, so the form is still cleared below and only the
+                        // cash entry is reported as missing.
+                        ErrorMessage = "El accesorio se creó, pero no se pudo registrar el pago en la caja: " + exCaja.Message;
+                    }
                 }
             }
             else
