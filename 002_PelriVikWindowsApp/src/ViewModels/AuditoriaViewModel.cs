@@ -354,9 +354,9 @@ public static class CatalogoAuditoria
     {
         if (t is null || t.Type == JTokenType.Null) return "—";
         if (t.Type == JTokenType.Boolean) return (bool)t ? "Sí" : "No";
-        // String tokens are taken without their JSON quotes. Other tokens are written as compact
-        // JSON, so nested objects or arrays show as JSON text.
-        var v = t.Type == JTokenType.String ? (string)t! : t.ToString(Formatting.None);
+        // String and date tokens are taken without their JSON quotes. Other tokens are written as
+        // compact JSON, so nested objects or arrays show as JSON text.
+        var v = t.Type == JTokenType.String ? (string)t! : t.Type == JTokenType.Date ? t.ToString(Formatting.None).Trim('"') : t.ToString(Formatting.None);
         if (string.IsNullOrWhiteSpace(v)) return "—";
 
         // Money is checked before dates, so a money field that parses as a number is never treated
