@@ -25,6 +25,7 @@ public sealed partial class ChatViewModel : ObservableObject
     private readonly SemaphoreSlim _revisando = new(1, 1);
     private long _ultimoId;
     private bool _sesion;
+    private int _generacion;
     // Rafaga de eventos en vivo: se agrupan para no revisar por cada fila.
     private readonly DispatcherTimer _debounce;
 
@@ -102,6 +103,7 @@ public sealed partial class ChatViewModel : ObservableObject
     public void CerrarSesion()
     {
         _sesion = false;
+        _generacion++;
         _timer.Stop();
         _escucha?.Detener();
         // The cursor resets with the session, so the next CargarAsync sets it again from the
@@ -120,6 +122,7 @@ public sealed partial class ChatViewModel : ObservableObject
         // Without a session there is nothing to load. This also covers ticks or events that arrive
         // after CerrarSesion.
         if (!_sesion) return;
+        var generacion = _generacion;
         Cargando = true;
         Error = null;
         try
@@ -127,6 +130,7 @@ public sealed partial class ChatViewModel : ObservableObject
             var contactosTask = _repo.ContactosAsync();
             var recientesTask = _repo.RecientesAsync(300);
             await Task.WhenAll(contactosTask, recientesTask);
+            if (!_sesion || generacion != _generacion) return;
 
             var yo = _repo.MiCorreo;
             var recientes = recientesTask.Result;
