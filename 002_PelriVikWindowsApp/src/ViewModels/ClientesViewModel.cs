@@ -388,7 +388,7 @@ public sealed partial class ClientesViewModel : ObservableObject, IFormularioDia
         NuevaFechaCumpleanos = DateTime.TryParse(
             cliente.FechaCumpleanos,
             System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
+            System.Globalization.DateTimeStyles.AssumeUniversal,
             out var parsed)
                 ? parsed
                 : null;
