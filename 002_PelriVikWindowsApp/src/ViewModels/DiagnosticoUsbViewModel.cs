@@ -707,6 +707,7 @@ public sealed partial class DiagnosticoUsbViewModel : ObservableObject, IDisposa
         try
         {
             var diagnosticos = await _repo.ListarPorDispositivoAsync(id);
+            if (OrdenSeleccionada?.Orden.Id != id) return;
             Historial.Clear();
             foreach (var d in diagnosticos)
             {
