@@ -451,11 +451,12 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
                 // el saldo a favor baja solo por lo que se usó y lo que falta queda como deuda.
                 var fresco = await _clientes.ObtenerPorIdAsync(d.ClienteId) ?? Cliente;
                 var total = d.CostoReparacion + Piezas.Sum(p => p.PrecioVenta * p.Cantidad);
+                var totalCliente = TaxCalculator.Calcular(total, _config?.ImpuestoPorcentaje ?? string.Empty, _config?.PreciosIncluyenImpuesto ?? false).Total;
                 // The deposit used is the client's credit capped at the total and never below 0.
                 // For example, a total of 150 with a credit of 200 uses 150 and leaves no debt; a
                 // credit of 50 uses 50 and adds 100 of debt.
-                var anticipo = Math.Max(0, Math.Min(fresco!.SaldoAbonado, total));
-                var deuda = Math.Max(0, total - anticipo);
+                var anticipo = Math.Max(0, Math.Min(fresco!.SaldoAbonado, totalCliente));
+                var deuda = Math.Max(0, totalCliente - anticipo);
                 d.Anticipo = anticipo;
                 d.DeudaEntrega = deuda;
                 d.EfectivoEntregado = 0;
@@ -466,7 +467,7 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
                     if (deuda > 0) fresco.DeudaActual += deuda;
                     Cliente = await _clientes.ActualizarAsync(fresco);
                 }
-                // Points are figured from the same total used for the account, so the undo path
+                // Points are figured from the total before tax, so the undo path
                 // can recompute the same amount from the order and its parts.
                 await DarPuntosReparacionAsync(d, total);
             }
