@@ -769,8 +769,19 @@ public sealed partial class DispositivosViewModel : ObservableObject, IFormulari
                 Services.AvisosAsignacion.RegistrarPropia(idGuardado, guardado.TecnicoAsignado);
 
             // Si se está creando un equipo nuevo y trae credenciales, ahora que conocemos su id.
+            string? errorBloqueo = null;
             if (enEdicion is null && conCredencial)
-                await _credenciales.GuardarAsync(guardado.Id!.Value, NuevoTipoBloqueo, valorBloqueo);
+            {
+                try
+                {
+                    await _credenciales.GuardarAsync(guardado.Id!.Value, NuevoTipoBloqueo, valorBloqueo);
+                }
+                catch (Exception ex)
+                {
+                    // La orden ya existe: se avisa sin dejar el formulario abierto para otra alta.
+                    errorBloqueo = "La orden se creó, pero no se pudo guardar el bloqueo del equipo: " + ex.Message;
+                }
+            }
 
             // This is computed before LimpiarFormulario. Only a new order opens the note; editing
             // through "Guardar y nota" just saves.
@@ -782,6 +793,7 @@ public sealed partial class DispositivosViewModel : ObservableObject, IFormulari
             Reemplazar(guardado);
             ActualizarMarcasDisponibles();
             DispositivoGuardado?.Invoke(this, guardado);
+            if (errorBloqueo is not null) ErrorMessage = errorBloqueo;
 
             if (abrirNota) AbrirDetalleDe(guardado, true);
         }
