@@ -16,6 +16,7 @@ public sealed partial class FinanzasViewModel : ObservableObject
     private readonly GastoRepository _gastos;
     private readonly IngresoManualRepository _ingresos;
     private readonly CorteCajaRepository _cortes;
+    private int _cargaVersion;
 
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private string? _errorMessage;
@@ -111,6 +112,7 @@ public sealed partial class FinanzasViewModel : ObservableObject
     {
         IsBusy = true;
         ErrorMessage = null;
+        var version = ++_cargaVersion;
         try
         {
             var (inicio, finExclusivoRango) = VentanaActual();
@@ -143,6 +145,7 @@ public sealed partial class FinanzasViewModel : ObservableObject
             // All five loads run concurrently; any exception except the one from the close-outs
             // lands in the catch and leaves the collections holding the previous period's data.
             await Task.WhenAll(datosTask, anteriorTask, barDataTask, saldoRealTask, cortesTask);
+            if (version != _cargaVersion) return;
 
             // Result is read only after WhenAll, so it never blocks here.
             var datos = datosTask.Result;
@@ -195,8 +198,12 @@ public sealed partial class FinanzasViewModel : ObservableObject
 
     private async Task CargarCajaAsync()
     {
-        SessionActiva = await _caja.ObtenerSesionActivaAsync();
-        SaldoEfectivoCaja = await _caja.SaldoEfectivoActualAsync();
+        var version = _cargaVersion;
+        var sesion = await _caja.ObtenerSesionActivaAsync();
+        var efectivo = await _caja.SaldoEfectivoActualAsync();
+        if (version != _cargaVersion) return;
+        SessionActiva = sesion;
+        SaldoEfectivoCaja = efectivo;
 
         MovimientosSesion.Clear();
         // Without an active session there are no movements, and the digital balance is reset to
@@ -204,6 +211,7 @@ public sealed partial class FinanzasViewModel : ObservableObject
         if (SessionActiva?.Id is long sid)
         {
             var movs = await _caja.ObtenerMovimientosSesionAsync(sid);
+            if (version != _cargaVersion) return;
             foreach (var m in movs) MovimientosSesion.Add(m);
             // Every non-"CASH" method counts as digital. Income types add, expense types subtract,
             // and any other type, such as one not listed in either set, contributes nothing.
