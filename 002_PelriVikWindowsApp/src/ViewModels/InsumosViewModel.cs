@@ -327,13 +327,17 @@ public sealed partial class InsumosViewModel : ObservableObject, IFormularioDial
     private Task AgregarUnoAsync(Insumo? insumo)
     {
         if (!Sesion.Exigir("EDITAR_INVENTARIO")) return Task.CompletedTask;
-        // Only the increase checks the permission; the decrease goes straight to AjustarAsync.
+        // Both row buttons check the permission before calling AjustarAsync.
         return AjustarAsync(insumo, +1);
     }
 
     /// <summary>−1 unidad del stock, desde la fila; no baja de cero.</summary>
     [RelayCommand]
-    private Task QuitarUnoAsync(Insumo? insumo) => AjustarAsync(insumo, -1);
+    private Task QuitarUnoAsync(Insumo? insumo)
+    {
+        if (!Sesion.Exigir("EDITAR_INVENTARIO")) return Task.CompletedTask;
+        return AjustarAsync(insumo, -1);
+    }
 
     private async Task AjustarAsync(Insumo? insumo, int delta)
     {
