@@ -23,6 +23,9 @@ public sealed partial class PanelViewModel : ObservableObject
     /// <summary>Moneda configurada (se aplica al cargar el panel).</summary>
     private string _moneda = "MXN";
 
+    /// <summary>Indica que el período cambió durante una carga en curso.</summary>
+    private bool _periodoPendiente;
+
     [ObservableProperty] private string _periodo = "MES";
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private bool _isBusy;
@@ -127,6 +130,10 @@ public sealed partial class PanelViewModel : ObservableObject
     private Task CambiarPeriodoAsync(string? p)
     {
         Periodo = p ?? "MES";
+        if (IsBusy)
+        {
+            _periodoPendiente = true;
+        }
         return CargarAsync();
     }
 
@@ -138,7 +145,8 @@ public sealed partial class PanelViewModel : ObservableObject
     [RelayCommand]
     private async Task CargarAsync()
     {
-        // A second load started while one is running is dropped instead of queued.
+        // A second load started while one is running is dropped; a period change made meanwhile
+        // triggers one more load when the current one ends.
         if (IsBusy)
         {
             return;
@@ -306,6 +314,11 @@ public sealed partial class PanelViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+            if (_periodoPendiente)
+            {
+                _periodoPendiente = false;
+                await CargarAsync();
+            }
         }
     }
 
