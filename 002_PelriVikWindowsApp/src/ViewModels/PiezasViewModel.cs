@@ -348,8 +348,14 @@ public sealed partial class PiezasViewModel : ObservableObject, IFormularioDialo
         NuevoCostoUnitario = pieza.CostoUnitario.ToString(CultureInfo.InvariantCulture);
         NuevoPrecioVenta = pieza.PrecioVenta.ToString(CultureInfo.InvariantCulture);
         NuevaUnidad = pieza.Unidad;
-        // A supplier missing from Proveedores, such as an inactive one, leaves the selection null.
+        // A supplier missing from Proveedores, such as an inactive one, is added to the list so the
+        // selection keeps it.
         ProveedorSeleccionado = Proveedores.FirstOrDefault(p => p.Id == pieza.ProveedorId);
+        if (ProveedorSeleccionado == null && ProveedorDe(pieza) is { } asignado)
+        {
+            Proveedores.Add(asignado);
+            ProveedorSeleccionado = asignado;
+        }
         ModoEdicion = true;
         ErrorMessage = null;
         MostrandoFormulario = true;
