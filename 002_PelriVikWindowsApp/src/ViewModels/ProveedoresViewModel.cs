@@ -375,6 +375,10 @@ public sealed partial class ProveedoresViewModel : ObservableObject, IFormulario
             else
             {
                 var logoAnterior = enEdicion.LogoPath;
+                var uriAnterior = enEdicion.LogoUri;
+                var (nombreAnt, telefonoAnt, correoAnt, sitioAnt, direccionAnt, soloAnt, categoriaAnt, notasAnt) =
+                    (enEdicion.Nombre, enEdicion.Telefono, enEdicion.Correo, enEdicion.SitioWeb,
+                     enEdicion.Direccion, enEdicion.SoloEnLinea, enEdicion.Categoria, enEdicion.Notas);
                 enEdicion.Nombre = NuevoNombre.Trim();
                 enEdicion.Telefono = NuevoTelefono.Trim();
                 enEdicion.Correo = NuevoCorreo.Trim();
@@ -395,7 +399,22 @@ public sealed partial class ProveedoresViewModel : ObservableObject, IFormulario
                     enEdicion.LogoPath = null;
                     enEdicion.LogoUri = null;
                 }
-                var actualizado = await _repo.ActualizarAsync(enEdicion);
+                Proveedor actualizado;
+                try { actualizado = await _repo.ActualizarAsync(enEdicion); }
+                catch
+                {
+                    enEdicion.Nombre = nombreAnt;
+                    enEdicion.Telefono = telefonoAnt;
+                    enEdicion.Correo = correoAnt;
+                    enEdicion.SitioWeb = sitioAnt;
+                    enEdicion.Direccion = direccionAnt;
+                    enEdicion.SoloEnLinea = soloAnt;
+                    enEdicion.Categoria = categoriaAnt;
+                    enEdicion.Notas = notasAnt;
+                    enEdicion.LogoPath = logoAnterior;
+                    enEdicion.LogoUri = uriAnterior;
+                    throw;
+                }
                 // The old logo is deleted only after the update succeeds and only when the path
                 // actually changed. If the update fails, the stored file stays, though a newly
                 // uploaded one is left behind.
