@@ -153,7 +153,7 @@ public sealed partial class ReportesViewModel : ObservableObject
         var ahora = DateTime.Now;
         var nuevoDesde = Rango switch
         {
-            "SEMANA" => Hasta,
+            "SEMANA" => Hasta.Date >= ahora.Date ? DateTime.MaxValue : Hasta,
             "MES" => Desde.AddMonths(1),
             "ANIO" => Desde.AddYears(1),
             _ => DateTime.MaxValue,
@@ -470,7 +470,8 @@ public sealed partial class ReportesViewModel : ObservableObject
             {
                 new FilaRanking("Ingresos brutos", Dinero(ingresosTotal), 0),
                 new FilaRanking("Impuestos cobrados", Dinero(impuestoRecaudado), 0),
-                new FilaRanking("Neto sin impuesto", Dinero(ingresosTotal - impuestoRecaudado), 0),
+                // Sales income carries the tax only when the prices include it.
+                new FilaRanking("Neto sin impuesto", Dinero(config?.PreciosIncluyenImpuesto == true ? ingresosTotal - impuestoRecaudado : ingresosTotal), 0),
                 new FilaRanking("Total gastos", Dinero(gastosTotal), 0),
                 new FilaRanking("Ganancia neta", Dinero(ganancia), 0),
             });
