@@ -269,8 +269,9 @@ CREATE TABLE IF NOT EXISTS sesiones (refresh TEXT PRIMARY KEY, cuenta TEXT NOT N
         // The e-mail is stored trimmed and in lowercase. A duplicate, in any case, breaks the
         // UNIQUE constraint and the insert throws.
         var c = new Cuenta(Guid.NewGuid().ToString(), correo.Trim().ToLowerInvariant(), hash, Ahora());
-        Ejecutar("INSERT INTO cuentas(id, correo, hash, creada) VALUES($i, $c, $h, $f)",
-            ("$i", c.Id), ("$c", c.Correo), ("$h", c.Hash), ("$f", c.Creada));
+        lock (_candado)
+            Ejecutar("INSERT INTO cuentas(id, correo, hash, creada) VALUES($i, $c, $h, $f)",
+                ("$i", c.Id), ("$c", c.Correo), ("$h", c.Hash), ("$f", c.Creada));
         return c;
     }
 
