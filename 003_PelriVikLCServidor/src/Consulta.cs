@@ -282,7 +282,11 @@ public sealed class Consulta
                 var punto = expresion.IndexOf('.');
                 // The element is split at its first dot into column and operation, the same shape
                 // as a top-level parameter.
-                sub = punto < 0 ? _ => true : Filtro(expresion[..punto], expresion[(punto + 1)..]);
+                var resto = expresion[(punto + 1)..];
+                var comilla = resto.IndexOf(".\"", StringComparison.Ordinal);
+                if (comilla >= 0 && resto.Length > comilla + 2 && resto.EndsWith('"'))
+                    resto = resto[..(comilla + 1)] + resto[(comilla + 2)..^1];
+                sub = punto < 0 ? _ => true : Filtro(expresion[..punto], resto);
             }
 
             subfiltros.Add(negado ? fila => !sub(fila) : sub);

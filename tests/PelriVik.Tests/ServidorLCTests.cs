@@ -214,6 +214,7 @@ public sealed class ServidorLCTests(ServidorConfigurado f) : IClassFixture<Servi
         Assert.Empty(await Filas("/rest/v1/piezas?deleted_at=gt.2025-12-31T20:00:00-05:00"));
         Assert.Equal(2, (await Filas("/rest/v1/piezas?stockactual=in.(2,10)")).Count);
         Assert.Equal(2, (await Filas("/rest/v1/piezas?or=(stockactual.is.null,nombre.eq.Flex carga)")).Count);
+        Assert.Single(await Filas("/rest/v1/piezas?or=(nombre.eq.\"Flex carga\",nombre.eq.\"A10, A20\")"));
 
         // Orden descendente: los nulos primero; el Range pagina y el Content-Range da el total.
         Assert.Equal(["null", "10", "9", "2"], Columna(await Filas("/rest/v1/piezas?order=stockactual.desc"), "stockactual"));
