@@ -83,9 +83,10 @@ public sealed partial class ServidorLC
                     {
                         return ErrorFuncion("usuario_no_encontrado", 404);
                     }
-                    // La contraseña del propietario no se cambia por acá.
+                    // La contraseña del propietario no se cambia por acá, y la de otro administrador solo la cambia el propietario.
                     JsonObject? usuario = UsuarioDe(cuenta.Id);
-                    if (usuario != null && Consulta.Texto(usuario["rol"]) == "PROPIETARIO")
+                    if (usuario != null && (Consulta.Texto(usuario["rol"]) == "PROPIETARIO"
+                        || (Consulta.Texto(usuario["rol"]) == "ADMIN" && quien.Rol != "PROPIETARIO" && cuenta.Id != quien.CuentaId)))
                     {
                         return ErrorFuncion("no_permitido", 403);
                     }
