@@ -100,6 +100,23 @@ public sealed class NucleoSyncTests(NucleoEnProceso f)
     }
 
     [Fact]
+    public void BorrarLoQueSeEstaSubiendo_ElBorradoSigueEnLaCola()
+    {
+        using var db = new BaseLocal();
+        db.Abrir("borrado-" + Guid.NewGuid().ToString("N"));
+        var version = db.GuardarLocal(ClienteRepository.Tabla, "c1", -7, "{}");
+
+        // La alta ya va camino del servidor cuando se borra; su respuesta llega después.
+        db.BorrarLocal(ClienteRepository.Tabla, "c1");
+        db.MarcarSubida(ClienteRepository.Tabla, "c1", version, 70, "{}", json => json);
+
+        var fila = Assert.Single(db.ListarConBorradas(ClienteRepository.Tabla));
+        Assert.True(fila.Borrado);
+        Assert.Equal(70, fila.Id);
+        Assert.Equal("c1", Assert.Single(db.Cola()).Clave);
+    }
+
+    [Fact]
     public async Task FotoDeLaOrden_SubeYSeVuelveABajar_YLaQueNoExisteNoSeGuarda()
     {
         var bytes = new byte[] { 0x52, 0x49, 0x46, 0x46, 1, 2, 3, 4 };

@@ -363,9 +363,9 @@ ON CONFLICT (tabla, clave) DO UPDATE SET id = excluded.id, json = excluded.json,
     }
 
     /// <summary>
-    /// Marca una fila como borrada en local. Si nunca llegó a subirse al
-    /// servidor (id negativo) se quita del todo sin dejar rastro. Si ya existe
-    /// en Supabase se queda como borrada pendiente de subir, y el sincronizador
+    /// Marca una fila como borrada en local. Si no tiene id se quita del todo
+    /// sin dejar rastro. Si tiene id (real o temporal, que puede estar subiéndose)
+    /// se queda como borrada pendiente de subir, y el sincronizador
     /// mandará el borrado cuando tenga conexión.
     /// </summary>
     public void BorrarLocal(string tabla, string clave)
@@ -379,9 +379,9 @@ ON CONFLICT (tabla, clave) DO UPDATE SET id = excluded.id, json = excluded.json,
                     "SELECT id FROM filas WHERE tabla = $t AND clave = $c",
                     ("$t", tabla), ("$c", clave)) as long?;
 
-                // A missing row or a negative id was never on the server, so there is nothing to
-                // delete remotely. The row and its queue entry are removed outright.
-                if (id is null || id < 0)
+                // A missing row or a row without id was never on the server, so there is nothing
+                // to delete remotely. The row and its queue entry are removed outright.
+                if (id is null)
                 {
                     Ejecutar("DELETE FROM filas WHERE tabla = $t AND clave = $c",
                         ("$t", tabla), ("$c", clave));
