@@ -53,7 +53,8 @@ public sealed class OrdenGenerator
         // Without a client the server is never asked. A reply that is not "FS-{fecha}-" followed
         // by digits falls through to the local counter.
         string? remoto = cliente is null ? null : await FolioDelServidorAsync(cliente, fecha);
-        if (remoto is not null && Numero(remoto, prefijo) is int n)
+        if (remoto is not null && Numero(remoto, prefijo) is int n
+            && !foliosLocales.Any(f => Numero(f, prefijo) == n))
         {
             // RACE-1 (FIX-22B-30): se guarda solo si el servidor generó el folio, para que el
             // contador local no quede por detrás del número del servidor.

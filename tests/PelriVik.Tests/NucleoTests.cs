@@ -74,6 +74,12 @@ public sealed class NucleoTests(NucleoEnProceso f)
         Assert.Equal("REPARANDO", (await f.FilaAsync("estado_historial", "dispositivoid=" + Eq(orden.Id.ToString())))["estadonuevo"]!.GetValue<string>());
         Assert.Equal(pieza.Id, (await f.FilaAsync("piezas_orden", "dispositivoid=" + Eq(orden.Id.ToString())))["piezaid"]!.GetValue<long>());
         Assert.Equal(2, (await f.FilaAsync("piezas", "id=" + Eq(pieza.Id.ToString())))["stockactual"]!.GetValue<int>());
+
+        // El folio que da el servidor no repite el de una orden hecha antes sin red.
+        var generador = new OrdenGenerator();
+        var deServidor = await generador.GenerarAsync(f.Proveedor.Client, []);
+        var hechoSinRed = $"FS-{DateTime.Now:yyyyMMdd}-{int.Parse(deServidor[^3..]) + 1:D3}";
+        Assert.NotEqual(hechoSinRed, await generador.GenerarAsync(f.Proveedor.Client, [hechoSinRed]));
     }
 
     [Fact]
