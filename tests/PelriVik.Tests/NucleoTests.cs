@@ -168,7 +168,9 @@ public sealed class NucleoTests(NucleoEnProceso f)
         await f.Caja.InsertarMovimientoAsync("SALE", "CASH", 500, nota: "Cobro de reparación");
         var gasto = await f.Gastos.CrearAsync(new Gasto { Concepto = "Luz", Monto = 120, Fecha = Ahora() });
         await f.Caja.TraspasoEntreCajasAsync(100, "CASH", "TRANSFER");
-        var esperado = saldo + 500 - 120 - 100;
+        const long orden = 990001;
+        await f.Caja.InsertarMovimientoAsync("SALE", "CASH", 30, orden);
+        var esperado = saldo + 500 - 120 - 100 + 30;
         Assert.Equal(esperado, await f.Caja.SaldoEfectivoActualAsync());
 
         var sesion = (await f.Caja.ObtenerSesionActivaAsync())!;
@@ -182,6 +184,13 @@ public sealed class NucleoTests(NucleoEnProceso f)
         Assert.Equal(nueva.SyncId, (await f.Caja.ObtenerSesionActivaAsync())!.SyncId);
         var egreso = await f.FilaAsync("cash_movements", "type=eq.EXPENSE&referenceid=" + Eq(gasto.Id.ToString()));
         Assert.Equal(cerrada["id"]!.GetValue<long>(), egreso["sessionid"]!.GetValue<long>());
+
+        // Deshacer dos veces la entrega cobrada en la sesión cerrada la compensa una vez en la nueva.
+        await f.Caja.RevertirIngresoDispositivoAsync(orden);
+        await f.Caja.RevertirIngresoDispositivoAsync(orden);
+        Assert.Equal(20, await f.Caja.SaldoEfectivoActualAsync());
+        var cobro = await f.FilaAsync("cash_movements", "type=eq.SALE&referenceid=" + Eq(orden.ToString()));
+        Assert.Equal(cerrada["id"]!.GetValue<long>(), cobro["sessionid"]!.GetValue<long>());
     }
 
     [Fact]

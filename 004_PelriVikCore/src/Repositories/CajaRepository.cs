@@ -53,14 +53,27 @@ public sealed class CajaRepository
     }
 
     /// <summary>
-    /// Deshace el ingreso de cada venta de este dispositivo: borra sus movimientos de caja,
-    /// para que el retiro no deje saldo fantasma en la caja.
+    /// Deshace el ingreso de cada venta de este dispositivo: borra sus movimientos de la sesión
+    /// abierta y compensa con un ajuste los de otras sesiones, para que el retiro no deje saldo
+    /// fantasma en la caja.
     /// </summary>
     public async Task RevertirIngresoDispositivoAsync(long dispositivoId)
     {
-        // All matching rows are deleted locally first, and then confirmed once.
+        // All matching rows are handled locally first, and then confirmed once.
+        var sesionActualId = SesionActivaLocal()?.Id;
+        long? sesionActualLocal = sesionActualId is { } s ? _local.Db.Resolver(TablaSesiones, s) : null;
+        // A sale already compensated by an earlier undo keeps its ADJUSTMENT and is not compensated again.
+        var idLocal = _local.Db.Resolver("dispositivos", dispositivoId);
+        var ajustes = Movimientos().Where(a => a.Type == "ADJUSTMENT"
+            && (a.ReferenceId == idLocal || a.ReferenceId == dispositivoId)).ToList();
         foreach (var m in VentasPorDispositivo(dispositivoId))
-            SyncMovimientos.BorrarLocal(_local.Db, m);
+            if (sesionActualId != null && (m.SessionId == sesionActualId || m.SessionId == sesionActualLocal))
+                SyncMovimientos.BorrarLocal(_local.Db, m);
+            else if (ajustes.FirstOrDefault(a => a.PaymentMethod == m.PaymentMethod && Math.Abs(a.Amount + m.Amount) < 0.005) is { } hecho)
+                ajustes.Remove(hecho);
+            else
+                await AgregarMovimientoLocalAsync("ADJUSTMENT", m.PaymentMethod, -m.Amount,
+                    m.ReferenceId, null, "default");
 
         await _local.ConfirmarAsync();
     }
