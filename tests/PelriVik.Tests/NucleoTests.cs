@@ -372,5 +372,9 @@ public sealed class NucleoTests(NucleoEnProceso f)
         await f.Secretos.EliminarAsync(gmail.Id.Value);
         Assert.Null(await f.Secretos.ObtenerAsync(gmail.Id.Value));
         Assert.NotNull(await f.Secretos.ObtenerAsync(banco.Id.Value));
+
+        // Las tarjetas que se imprimen toman folios seguidos, sin repetir.
+        var primero = await f.Empresa.ReservarFoliosTarjetaAsync(3);
+        Assert.Equal(primero + 3, await f.Empresa.ReservarFoliosTarjetaAsync(2));
     }
 }

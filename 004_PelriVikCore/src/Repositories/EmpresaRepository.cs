@@ -131,17 +131,27 @@ public sealed class EmpresaRepository
     {
         var empresaId = await _auth.ObtenerEmpresaIdActualAsync()
             ?? throw new InvalidOperationException("El usuario no tiene una empresa vinculada.");
-        var resp = await _client.Postgrest.Table<EmpresaConfig>()
-            .Filter("sync_id", Operator.Equals, empresaId)
-            .Get();
-        // A missing company row or a null counter starts numbering at 0, so the first folio
-        // returned is 1.
-        var actual = resp.Models.FirstOrDefault()?.TarjetaUltimoNumero ?? 0;
-        await _client.Postgrest.Table<EmpresaConfig>()
-            .Filter("sync_id", Operator.Equals, empresaId)
-            .Set(e => e.TarjetaUltimoNumero, actual + cantidad)
-            .Update();
-        return actual + 1;
+        while (true)
+        {
+            var resp = await _client.Postgrest.Table<EmpresaConfig>()
+                .Filter("sync_id", Operator.Equals, empresaId)
+                .Get();
+            // A missing company row or a null counter starts numbering at 0, so the first folio
+            // returned is 1.
+            var fila = resp.Models.FirstOrDefault();
+            var actual = fila?.TarjetaUltimoNumero ?? 0;
+            // The counter only advances if it still holds the value just read; otherwise read again.
+            // A counter read as 0 may be stored as null.
+            var mismoValor = new List<IPostgrestQueryFilter> { new QueryFilter("tarjeta_ultimo_numero", Operator.Equals, actual) };
+            if (actual == 0) mismoValor.Add(new QueryFilter("tarjeta_ultimo_numero", Operator.Is, "null"));
+            var upd = await _client.Postgrest.Table<EmpresaConfig>()
+                .Filter("sync_id", Operator.Equals, empresaId)
+                .Or(mismoValor)
+                .Set(e => e.TarjetaUltimoNumero, actual + cantidad)
+                .Update();
+            if (fila is null || upd.Models.Count > 0)
+                return actual + 1;
+        }
     }
 
     public async Task GuardarGarantiaEnDocumentosAsync(bool enTicket, bool enNota)
