@@ -259,7 +259,7 @@ public sealed class FinanzasRepository
             // uses monthly bars. For example, 15 days gives bars of 7, 7 and 1 days.
             if (dias <= 10) siguiente = c.AddDays(1);
             else if (dias <= 70) siguiente = c.AddDays(7);
-            else siguiente = new DateTime(c.Year, c.Month, 1, 0, 0, 0, c.Kind).AddMonths(1);
+            else siguiente = LocalAUtc(new DateTime(c.ToLocalTime().Year, c.ToLocalTime().Month, 1).AddMonths(1));
             // The last interval is clipped so it never passes the requested end.
             if (siguiente > fin) siguiente = fin;
             var etiqueta = dias > 70
