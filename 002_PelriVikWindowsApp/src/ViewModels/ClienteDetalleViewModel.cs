@@ -253,10 +253,10 @@ public sealed partial class ClienteDetalleViewModel : ObservableObject
     private static string? FormatearFecha(string? iso)
     {
         if (string.IsNullOrWhiteSpace(iso)) return null;
-        // Dates without a zone are read as UTC and kept in UTC. An unreadable text gives null,
-        // just like an empty one.
+        // Dates without a zone are read as UTC and shown in local time. An unreadable text gives
+        // null, just like an empty one.
         var fecha = DateTime.TryParse(iso, CultureInfo.InvariantCulture,
-            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var dt)
+            DateTimeStyles.AssumeUniversal, out var dt)
             ? dt
             : (DateTime?)null;
         // es-MX gives Spanish month abbreviations, e.g. "05 mar. 2024".
