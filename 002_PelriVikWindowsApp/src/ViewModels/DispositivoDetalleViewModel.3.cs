@@ -97,9 +97,9 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
         // also caps it by labour cost; _descuentoPuntosMax is already limited to labour when it is
         // prepared.
         _descuentoPuntosEntrega = UsarPuntosEntrega ? Math.Min(_descuentoPuntosMax, total) : 0;
-        // Pending balance is total minus the points discount minus the client's advance, never
-        // negative. Example: total 500, points 50, advance 100 gives 350.
-        SaldoPendienteEntrega = Math.Max(0, total - _descuentoPuntosEntrega - Cliente.SaldoAbonado);
+        // Pending balance is total minus the points discount, with tax as configured, minus the
+        // client's advance, never negative. Example without tax: total 500, points 50, advance 100 gives 350.
+        SaldoPendienteEntrega = Math.Max(0, TaxCalculator.Calcular(total - _descuentoPuntosEntrega, _config?.ImpuestoPorcentaje ?? "", _config?.PreciosIncluyenImpuesto ?? false).Total - Cliente.SaldoAbonado);
 
         var simbolo = Simbolo;
         var recibido = ParsearDouble(MontoEfectivo);
@@ -159,8 +159,9 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
             }
 
             var totalCompleto = d.CostoReparacion + Piezas.Sum(p => p.PrecioVenta * p.Cantidad);
-            var saldoConsumido = Math.Min(saldoAbonado, totalCompleto);
-            var saldoPendiente = totalCompleto - saldoConsumido;
+            var totalCliente = TaxCalculator.Calcular(totalCompleto, _config?.ImpuestoPorcentaje ?? "", _config?.PreciosIncluyenImpuesto ?? false).Total;
+            var saldoConsumido = Math.Min(saldoAbonado, totalCliente);
+            var saldoPendiente = totalCliente - saldoConsumido;
             // Digital is applied first and capped at what is still owed, so cash only covers the
             // remainder. Example: pending 100, digital 70, cash 50 gives netDigital 70,
             // netEfectivo 30 and change 20.
