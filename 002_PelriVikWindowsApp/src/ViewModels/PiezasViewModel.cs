@@ -462,13 +462,22 @@ public sealed partial class PiezasViewModel : ObservableObject, IFormularioDialo
                 if (_metodoPagoConfirmado is { } metodo && total > 0 && _caja != null
                     && creada.Id is { } movId)
                 {
-                    await _caja.InsertarMovimientoAsync(
-                        "EXPENSE",
-                        metodo,
-                        total,
-                        movId,
-                        nueva.Nombre,
-                        "default");
+                    try
+                    {
+                        await _caja.InsertarMovimientoAsync(
+                            "EXPENSE",
+                            metodo,
+                            total,
+                            movId,
+                            nueva.Nombre,
+                            "default");
+                    }
+                    catch (Exception exCaja)
+                    {
+                        // The part already exists, so the form is still cleared below and only the
+                        // cash entry is reported as missing.
+                        ErrorMessage = "La pieza se creó, pero no se pudo registrar el pago en la caja: " + exCaja.Message;
+                    }
                 }
             }
             else
