@@ -297,8 +297,19 @@ public sealed partial class InsumosViewModel : ObservableObject, IFormularioDial
                 // chosen and cost × stock is above zero. For example, 10 units at 2.5 record 25.
                 // Editing never records a payment.
                 if (!string.IsNullOrEmpty(MetodoPagoAlta) && totalSurtido > 0)
-                    await _caja.InsertarMovimientoAsync("EXPENSE", MetodoPagoAlta, totalSurtido,
-                        nuevo.Id, nuevo.Nombre, "default");
+                {
+                    try
+                    {
+                        await _caja.InsertarMovimientoAsync("EXPENSE", MetodoPagoAlta, totalSurtido,
+                            nuevo.Id, nuevo.Nombre, "default");
+                    }
+                    catch (Exception exCaja)
+                    {
+                        // The supply already exists, so the form is still cleared below and only the
+                        // cash entry is reported as missing.
+                        ErrorMessage = "El insumo se creó, pero no se pudo registrar el pago en la caja: " + exCaja.Message;
+                    }
+                }
             }
             else
             {
