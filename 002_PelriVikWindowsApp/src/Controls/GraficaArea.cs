@@ -240,7 +240,7 @@ public sealed class GraficaArea : FrameworkElement
                 var tl = Texto_(etiquetas[i], 11, Texto);
                 // The clamp keeps the first and last labels inside the control instead of being
                 // cut by ClipToBounds.
-                dc.DrawText(tl, new Point(Math.Clamp(XDe(i) - tl.Width / 2, 0, ActualWidth - tl.Width), area.Bottom + 7));
+                dc.DrawText(tl, new Point(Math.Clamp(XDe(i) - tl.Width / 2, 0, Math.Max(0, ActualWidth - tl.Width)), area.Bottom + 7));
             }
         }
 
