@@ -346,7 +346,7 @@ public sealed class GraficaBarras : FrameworkElement
                 var lbl = GraficaDibujo.Texto(this, etiquetas[i], 11, Texto);
                 // Clamping keeps the first and last labels inside the control instead of being cut
                 // off at its edges.
-                dc.DrawText(lbl, new Point(Math.Clamp(CentroX(i) - lbl.Width / 2, 0, ActualWidth - lbl.Width), area.Bottom + 7));
+                dc.DrawText(lbl, new Point(Math.Clamp(CentroX(i) - lbl.Width / 2, 0, Math.Max(0, ActualWidth - lbl.Width)), area.Bottom + 7));
             }
         }
 
