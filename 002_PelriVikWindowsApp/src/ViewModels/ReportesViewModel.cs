@@ -34,6 +34,9 @@ public sealed partial class ReportesViewModel : ObservableObject
 
     private string _moneda = "MXN";
 
+    /// <summary>Indica que se pidió otra carga mientras una estaba en curso.</summary>
+    private bool _recargaPendiente;
+
     // Colecciones por pestaña.
     public ObservableCollection<KpiReporte> KpisTaller { get; } = new();
     public ObservableCollection<KpiReporte> KpisVentas { get; } = new();
@@ -279,9 +282,13 @@ public sealed partial class ReportesViewModel : ObservableObject
     [RelayCommand]
     private async Task CargarAsync()
     {
-        // A load already running makes this call a no-op instead of queuing another one. Date
-        // changes made meanwhile are not reloaded until the next call.
-        if (IsBusy) return;
+        // A load already running is not doubled; a date change made meanwhile triggers one more
+        // load when the current one ends.
+        if (IsBusy)
+        {
+            _recargaPendiente = true;
+            return;
+        }
         IsBusy = true;
         ErrorMessage = null;
         try
@@ -562,7 +569,15 @@ public sealed partial class ReportesViewModel : ObservableObject
         {
             ErrorMessage = "No se pudieron cargar los reportes: " + ex.Message;
         }
-        finally { IsBusy = false; }
+        finally
+        {
+            IsBusy = false;
+            if (_recargaPendiente)
+            {
+                _recargaPendiente = false;
+                await CargarAsync();
+            }
+        }
     }
 
     private static string Etiqueta(string categoria)
