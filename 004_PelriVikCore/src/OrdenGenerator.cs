@@ -6,7 +6,7 @@ using Supabase;
 namespace PelriVik.Core;
 
 /// <summary>
-/// FIX22B-20: el folio de orden de servicio.
+/// El folio de orden de servicio.
 /// </summary>
 /// <remarks>
 /// El origen canónico es el servidor (<c>pelrivik_siguiente_folio</c>): un contador por
@@ -56,7 +56,7 @@ public sealed class OrdenGenerator
         if (remoto is not null && Numero(remoto, prefijo) is int n
             && !foliosLocales.Any(f => Numero(f, prefijo) == n))
         {
-            // RACE-1 (FIX-22B-30): se guarda solo si el servidor generó el folio, para que el
+            // Se guarda solo si el servidor generó el folio, para que el
             // contador local no quede por detrás del número del servidor.
             lock (_candado)
             {

@@ -9,7 +9,7 @@ namespace PelriVik.Core;
 /// Android usan la misma librería, por eso toda la casa comparte este punto.
 /// </summary>
 /// <remarks>
-/// FIX-PER-1: AutoRefreshToken está desactivado porque con él la renovación del token
+/// AutoRefreshToken está desactivado porque con él la renovación del token
 /// callaba los errores del servidor en estos clientes y una caída parcial del servidor
 /// tumbaba la sesión. Con eso desactivado los errores reales del servidor se ven.
 /// </remarks>
@@ -19,7 +19,7 @@ public sealed class SupabaseClientProvider
 
     public string Url { get; }
 
-    /// <param name="persistencia">WIN-PERSIST-01: dónde se guarda el token entre
+    /// <param name="persistencia">Dónde se guarda el token entre
     /// reinicios de la app. Es opcional: los llamantes pueden seguir creándolo como antes,
     /// sin nada, y entonces la sesión sigue en memoria y aguanta caídas de red pero no
     /// reinicios.</param>

@@ -11,15 +11,14 @@ namespace PelriVik.Windows.App.ViewModels;
 /// <summary>
 /// Vista Clientes (plantilla ClienteLista.html): estadísticas, filtros (búsqueda,
 /// tipo, orden), tarjetas por cliente y alta rápida. La búsqueda y el filtrado se
-/// aplican sobre la lista ya cargada; el alta rápida vive en un panel lateral
-/// (FRM-001).
+/// aplican sobre la lista ya cargada; el alta rápida vive en un panel lateral.
 /// </summary>
 public sealed partial class ClientesViewModel : ObservableObject, IFormularioDialogo
 {
     /// <summary>Solicita abrir la vista de solo lectura "dispositivos del cliente".</summary>
     public event EventHandler<Cliente>? VerDispositivosSolicitado;
 
-    /// <summary>Solicita abrir la vista de detalle del cliente (FRM-004).</summary>
+    /// <summary>Solicita abrir la vista de detalle del cliente.</summary>
     public event EventHandler<Cliente>? VerDetalleSolicitado;
 
     [RelayCommand]
@@ -101,13 +100,13 @@ public sealed partial class ClientesViewModel : ObservableObject, IFormularioDia
     /// <summary>B4: clientes dados de alta en el mes calendario actual (UTC).</summary>
     [ObservableProperty] private int _clientesNuevosMes;
 
-    /// <summary>Clientes con saldo a favor (deuda &gt; 0), tarjeta <c>STAT-03</c> §1.2.</summary>
+    /// <summary>Clientes con saldo a favor (deuda &gt; 0).</summary>
     [ObservableProperty] private int _clientesDeudores;
 
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private bool _isBusy;
 
-    // --- Formulario lateral: alta (ModoEdicion=false) y edición (ModoEdicion=true, FRM-001 §2.2) ---
+    // --- Formulario lateral: alta (ModoEdicion=false) y edición (ModoEdicion=true) ---
     [ObservableProperty] private bool _modoEdicion;
     [ObservableProperty] private bool _mostrandoFormulario;
     [ObservableProperty] private string _nuevoNombre = string.Empty;
