@@ -1,408 +1,466 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Globalization;
+using System.Windows.Data;
+using System.Windows.Media;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using PelriVik.Core.Models;
-using PelriVik.Windows.App.Controls;
-using PelriVik.Windows.App.Helpers;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
+using PelriVik.Core.Repositories;
+using PelriVik.Windows.App.Services;
 
 namespace PelriVik.Windows.App.ViewModels;
 
-public sealed record DetalleAuditoria(string Campo, string Antes, string Despues, bool EsCambio);
-
 /// <summary>
-/// Evento de auditoría listo para mostrarse en la cronología: trae la frase en lenguaje
-/// natural, el resumen, el estilo y el detalle de los cambios ya formateado para la UI.
+/// Consulta de la auditoría del sistema. Filtra en el servidor, pagina,
+/// busca y exporta a CSV o PDF.
 /// </summary>
-public sealed class EventoAuditoria
+public sealed partial class AuditoriaViewModel : ObservableObject
 {
-    private static readonly CultureInfo Mx = CultureInfo.GetCultureInfo("es-MX");
+    private const int TamanoPagina = 300;
 
-    public EventoAuditoria(RegistroAuditoria r, System.Windows.Media.ImageSource? foto = null)
+    private readonly AuditoriaRepository _repo;
+    private readonly UsuarioRepository _usuarios;
+    private readonly List<EventoAuditoria> _todos = [];
+    private readonly Dictionary<string, ImageSource?> _fotos = [];
+    private int _siguiente;
+    private bool _cargadoUnaVez;
+    private int _generacion;
+
+    public AuditoriaViewModel(AuditoriaRepository repo, UsuarioRepository usuarios)
     {
-        Registro = r;
-        Foto = foto;
-
-        // Only UTC values are converted. Local or unspecified values are shown as stored.
-        Fecha = r.CreatedAt.Kind == DateTimeKind.Utc ? r.CreatedAt.ToLocalTime() : r.CreatedAt;
-        var (tablaSingular, modulo) = CatalogoAuditoria.Tabla(r.Tabla);
-        // Session actions always go to the Sesiones module, whatever table they were logged on.
-        Modulo = CatalogoAuditoria.EsSesion(r.Accion) ? "Sesiones" : modulo;
-
-        // A blank user name is shown as "Sistema". Frase applies the same rule to the sentence.
-        Usuario = string.IsNullOrWhiteSpace(r.UsuarioNombre) ? "Sistema" : r.UsuarioNombre;
-        Iniciales = AvatarHelper.Initials(Usuario);
-
-        Titulo = CatalogoAuditoria.Frase(r, tablaSingular);
-        Resumen = CatalogoAuditoria.Resumen(r);
-
-        var (glyph, tipo) = CatalogoAuditoria.Estilo(r);
-        Glyph = glyph;
-        Tipo = tipo;
-        Detalles = CatalogoAuditoria.Detalles(r);
+        _repo = repo;
+        _usuarios = usuarios;
+        Vista = CollectionViewSource.GetDefaultView(Eventos);
     }
 
-    public RegistroAuditoria Registro { get; }
-    public DateTime Fecha { get; }
-    public string Hora => Fecha.ToString("HH:mm:ss", Mx);
-    public string FechaCompleta => Fecha.ToString("dddd d 'de' MMMM yyyy, HH:mm:ss", Mx);
+    public ObservableCollection<EventoAuditoria> Eventos { get; } = [];
+    public ICollectionView Vista { get; }
 
-    public string DiaCorto
+    public ObservableCollection<Opcion> Usuarios { get; } = [new Opcion("", "Todos los usuarios")];
+    public IReadOnlyList<Opcion> Modulos { get; } = [new Opcion("", "Todos los módulos"),
+        .. CatalogoAuditoria.Modulos.Keys.Select(k => new Opcion(k, k))];
+    public IReadOnlyList<Opcion> Acciones => CatalogoAuditoria.Acciones;
+    public static IReadOnlyList<Opcion> Rangos { get; } =
+    [
+        new Opcion("HOY", "Hoy"),
+        new Opcion("AYER", "Ayer"),
+        new Opcion("7", "Últimos 7 días"),
+        new Opcion("30", "Últimos 30 días"),
+        new Opcion("90", "Últimos 90 días"),
+        new Opcion("PERSONALIZADO", "Personalizado"),
+    ];
+
+    [ObservableProperty]
+    private bool _isBusy;
+
+    [ObservableProperty]
+    private string? _errorMessage;
+
+    [ObservableProperty]
+    private bool _faltaMigracion;
+
+    /// <summary>Permiso pendiente en Supabase (Postgres 42501).</summary>
+    [ObservableProperty]
+    private bool _sinPermiso;
+
+    [ObservableProperty]
+    private string _rango = "7";
+
+    /// <summary>Las fechas solo importan cuando Rango vale "PERSONALIZADO".</summary>
+    [ObservableProperty]
+    private DateTime _desde = DateTime.Today.AddDays(-6);
+
+    [ObservableProperty]
+    private DateTime _hasta = DateTime.Today;
+
+    [ObservableProperty]
+    private string _usuarioId = "";
+
+    [ObservableProperty]
+    private string _modulo = "";
+
+    [ObservableProperty]
+    private string _accion = "";
+
+    [ObservableProperty]
+    private string _busqueda = string.Empty;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HayMas))]
+    private bool _quedanMas;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HaySeleccion))]
+    private EventoAuditoria? _seleccionado;
+
+    [ObservableProperty]
+    private int _totalEventos;
+
+    [ObservableProperty]
+    private int _totalSesiones;
+
+    [ObservableProperty]
+    private int _totalEliminaciones;
+
+    [ObservableProperty]
+    private int _totalCaja;
+
+    [ObservableProperty]
+    private int _usuariosActivos;
+
+    // ---- estado calculado -----------------------------------------------------------------
+
+    public bool HayMas => QuedanMas;
+    public bool HaySeleccion => Seleccionado is not null;
+    public bool EsPersonalizado => Rango == "PERSONALIZADO";
+    public bool SinResultados => !IsBusy && !FaltaMigracion && !SinPermiso && Eventos.Count == 0;
+    public bool SinFiltroRapido => string.IsNullOrEmpty(Accion) && string.IsNullOrEmpty(Modulo);
+
+    partial void OnIsBusyChanged(bool value) => OnPropertyChanged(nameof(SinResultados));
+
+    partial void OnRangoChanged(string value)
     {
-        get
-        {
-            // The comparison runs against today's date on every read, so "Hoy" becomes "Ayer"
-            // after midnight without rebuilding the item.
-            if (Fecha.Date == DateTime.Today) return "Hoy";
-            if (Fecha.Date == DateTime.Today.AddDays(-1)) return "Ayer";
-            // Abbreviated es-MX month names can carry a period, which is removed here.
-            return Fecha.ToString("dd MMM yyyy", Mx).Replace(".", "");
-        }
+        OnPropertyChanged(nameof(EsPersonalizado));
+        // Choosing PERSONALIZADO does not reload by itself. The reload waits until a date changes.
+        if (value != "PERSONALIZADO")
+            _ = RecargarAsync();
     }
 
-    public string Dia
+    /// <summary>
+    /// Date edits trigger a reload only in custom mode. The dates are ignored otherwise.
+    /// </summary>
+    partial void OnDesdeChanged(DateTime value) { if (EsPersonalizado) _ = RecargarAsync(); }
+    partial void OnHastaChanged(DateTime value) { if (EsPersonalizado) _ = RecargarAsync(); }
+    partial void OnUsuarioIdChanged(string value) => _ = RecargarAsync();
+    partial void OnModuloChanged(string value)
     {
-        get
-        {
-            if (Fecha.Date == DateTime.Today) return "Hoy";
-            if (Fecha.Date == DateTime.Today.AddDays(-1)) return "Ayer";
-            return Mx.TextInfo.ToTitleCase(Fecha.ToString("dddd d 'de' MMMM yyyy", Mx));
-        }
+        OnPropertyChanged(nameof(SinFiltroRapido));
+        _ = RecargarAsync();
+    }
+    partial void OnAccionChanged(string value)
+    {
+        OnPropertyChanged(nameof(SinFiltroRapido));
+        _ = RecargarAsync();
+    }
+    partial void OnBusquedaChanged(string value) => AplicarBusqueda();
+
+    /// <summary>Cada evento desde Core + su foto si la tenemos en caché.</summary>
+    private EventoAuditoria Crear(RegistroAuditoria r)
+    {
+        _fotos.TryGetValue(r.UsuarioId ?? string.Empty, out var foto);
+        return new EventoAuditoria(r, foto);
     }
 
-    public string Usuario { get; }
-    public string Iniciales { get; }
-    public System.Windows.Media.ImageSource? Foto { get; }
-    public string Rol => !string.IsNullOrWhiteSpace(Registro.UsuarioRol) ? UsuariosViewModel.EtiquetaRol(Registro.UsuarioRol!) : string.Empty;
-    public string Modulo { get; }
-    public string Titulo { get; }
-    public string Resumen { get; }
-    public string Glyph { get; }
-    public TipoEstado Tipo { get; }
-
-    public string AccionEtiqueta => CatalogoAuditoria.EtiquetaAccion(Registro.Accion);
-
     /// <summary>
-    /// An origin not in this list is shown as stored.
+    /// The upper bound is exclusive: it is midnight after the last day included. For "7", the range
+    /// runs from Today-6 to Today+1, which is seven whole days counting today. For a custom range,
+    /// Desde and Hasta are swapped when they are given in reverse order.
     /// </summary>
-    public string Origen => Registro.Origen switch
+    private (DateTime Desde, DateTime Hasta) Intervalo() => Rango switch
     {
-        "windows" => "PelriVik LC",
-        "android" => "App Android",
-        "web" => "Web / PelriVik Store",
-        "sistema" => "Servidor",
-        "" or null => "Desconocido",
-        var o => o
+        "HOY" => (DateTime.Today, DateTime.Today.AddDays(1)),
+        "AYER" => (DateTime.Today.AddDays(-1), DateTime.Today),
+        "PERSONALIZADO" => ((Desde.Date <= Hasta.Date ? Desde : Hasta).Date,
+            (Desde.Date <= Hasta.Date ? Hasta : Desde).Date.AddDays(1)),
+        _ => (DateTime.Today.AddDays(1 - int.Parse(Rango, CultureInfo.InvariantCulture)), DateTime.Today.AddDays(1)),
     };
 
-    public string Ip => !string.IsNullOrWhiteSpace(Registro.Ip) ? Registro.Ip : "—";
-    public string Dispositivo => !string.IsNullOrWhiteSpace(Registro.UserAgent) ? Registro.UserAgent : "—";
-    public string RegistroId => !string.IsNullOrWhiteSpace(Registro.RegistroId) ? $"{Registro.Tabla} #{Registro.RegistroId}" : "—";
-
-    public IReadOnlyList<DetalleAuditoria> Detalles { get; }
-    public bool TieneDetalles => Detalles.Count > 0;
-    public bool EsCambio => Registro.Cambios is not null;
-    public string TituloDetalles => EsCambio ? "Qué cambió" : "Datos del registro";
-}
-
-/// <summary>
-/// Diccionario de lenguaje natural para el log de auditoría: cada tabla y acción se traduce a
-/// frases claras y a un módulo/estilo coherente.
-/// </summary>
-public static class CatalogoAuditoria
-{
-    private static readonly CultureInfo Mx = CultureInfo.GetCultureInfo("es-MX");
-
-    /// <summary>
-    /// This list must stay equal to the session option in Acciones and to the names checked in
-    /// EsSesion.
-    /// </summary>
-    public const string AccionesSesion = "INICIO_SESION,CIERRE_SESION,CAMBIO_USUARIO";
-    public static bool EsSesion(string accion) => accion is "INICIO_SESION" or "CIERRE_SESION" or "CAMBIO_USUARIO";
-
-    /// <summary>Tablas que registran movimientos de dinero: para estas se resalta el monto.</summary>
-    public static readonly string[] TablasCaja = { "cash_movements", "cash_sessions", "cortes_caja", "gastos", "ingresos_manuales" };
-
-    /// <summary>Interpreta un valor numérico y lo formatea como moneda; null si no es un número.</summary>
-    private static string? Dinero(JToken? t)
+    private FiltroAuditoria Filtro()
     {
-        if (t is null || t.Type == JTokenType.Null) return null;
-        // Non-numeric or null values give null, and the sentence then leaves out the amount.
-        if (!double.TryParse(t.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return null;
-        return d.ToString("C2", Mx);
-    }
+        var (desde, hasta) = Intervalo();
+        // "Sesiones" es una vista que cruza tres acciones; el resto mapea a grupos de tablas.
+        string[]? acciones = string.IsNullOrEmpty(Accion) ? null : Accion.Split(',');
+        string[]? tablas = null;
+        if (Modulo == "Sesiones")
+            acciones ??= ["INICIO_SESION", "CIERRE_SESION", "CAMBIO_USUARIO"];
+        else if (!string.IsNullOrEmpty(Modulo) && CatalogoAuditoria.Modulos.TryGetValue(Modulo, out var t))
+            tablas = t;
 
-    /// <summary>Agrupa las tablas por módulo para la lista de filtros.</summary>
-    public static readonly IReadOnlyDictionary<string, string[]> Modulos = new Dictionary<string, string[]>
-    {
-        ["Sesiones"] = new[] { "sesiones" },
-        ["Caja"] = TablasCaja,
-        ["Ventas"] = new[] { "ventas", "venta_items" },
-        ["Órdenes"] = new[] { "dispositivos", "estado_historial", "fotos_dispositivo", "piezas_orden", "dispositivos_credenciales" },
-        ["Clientes"] = new[] { "clientes", "password_cards", "password_cards_secretos" },
-        ["Compras"] = new[] { "compras", "compra_items", "devoluciones_compra", "proveedores" },
-        ["Inventario"] = new[] { "piezas", "movimientos_pieza", "accesorios", "accesorio_variantes", "insumos" },
-        ["Tienda en línea"] = new[] { "apartados", "tienda_horarios", "tienda_estado_publico", "tienda_anuncios" },
-        ["Usuarios y permisos"] = new[] { "usuarios", "permisos", "invitaciones_usuario" },
-        ["Configuración"] = new[] { "empresas", "redes_sociales_negocio" },
-    };
-
-    /// <summary>
-    /// A comma-separated value groups several actions under one filter. The empty value means no
-    /// action filter.
-    /// </summary>
-    public static readonly IReadOnlyList<Opcion> Acciones = new[]
-    {
-        new Opcion("", "Todas las acciones"),
-        new Opcion("CREAR", "Creaciones"),
-        new Opcion("EDITAR", "Ediciones"),
-        new Opcion("ELIMINAR,BORRAR", "Eliminaciones"),
-        new Opcion("RESTAURAR", "Restauraciones"),
-        new Opcion("DESACTIVAR", "Desactivaciones"),
-        new Opcion("INICIO_SESION,CIERRE_SESION,CAMBIO_USUARIO", "Sesiones"),
-    };
-
-    /// <summary>
-    /// An unknown table falls into "Otros" with its underscores turned to spaces. For example,
-    /// "notas_internas" becomes "un registro de notas internas".
-    /// </summary>
-    public static (string Singular, string Modulo) Tabla(string? tabla) => tabla switch
-    {
-        "sesiones" => ("sesión", "Sesiones"),
-        "clientes" => ("el cliente", "Clientes"),
-        "password_cards" or "password_cards_secretos" => ("la tarjeta de contraseñas", "Clientes"),
-        "dispositivos" => ("la orden", "Órdenes"),
-        "estado_historial" => ("un cambio de estado de orden", "Órdenes"),
-        "fotos_dispositivo" => ("una foto de orden", "Órdenes"),
-        "piezas_orden" => ("una refacción en orden", "Órdenes"),
-        "dispositivos_credenciales" => ("las credenciales de un equipo", "Órdenes"),
-        "ventas" => ("la venta", "Ventas"),
-        "venta_items" => ("un artículo de venta", "Ventas"),
-        "cash_movements" => ("un movimiento de caja", "Caja"),
-        "cash_sessions" => ("una sesión de caja", "Caja"),
-        "cortes_caja" => ("un corte de caja", "Caja"),
-        "gastos" => ("el gasto", "Caja"),
-        "ingresos_manuales" => ("el ingreso", "Caja"),
-        "compras" => ("la compra", "Compras"),
-        "compra_items" => ("un artículo de compra", "Compras"),
-        "devoluciones_compra" => ("una devolución a proveedor", "Compras"),
-        "proveedores" => ("el proveedor", "Compras"),
-        "piezas" => ("la refacción", "Inventario"),
-        "movimientos_pieza" => ("un movimiento de refacción", "Inventario"),
-        "accesorios" => ("el accesorio", "Inventario"),
-        "accesorio_variantes" => ("una variante de accesorio", "Inventario"),
-        "insumos" => ("el insumo", "Inventario"),
-        "apartados" => ("el apartado", "Tienda en línea"),
-        "tienda_horarios" => ("el horario de la tienda", "Tienda en línea"),
-        "tienda_estado_publico" => ("el estado de la tienda", "Tienda en línea"),
-        "usuarios" => ("el usuario", "Usuarios y permisos"),
-        "permisos" => ("un permiso de rol", "Usuarios y permisos"),
-        "invitaciones_usuario" => ("una invitación", "Usuarios y permisos"),
-        "empresas" => ("la configuración de la empresa", "Configuración"),
-        "redes_sociales_negocio" => ("una red social", "Configuración"),
-        null or "" => ("un registro", "Otros"),
-        _ => ($"un registro de {tabla.Replace('_', ' ')}", "Otros")
-    };
-
-    public static string EtiquetaAccion(string accion) => accion switch
-    {
-        "CREAR" => "Creación",
-        "EDITAR" => "Edición",
-        "ELIMINAR" => "Eliminación",
-        "BORRAR" => "Borrado definitivo",
-        "RESTAURAR" => "Restauración",
-        "DESACTIVAR" => "Desactivación",
-        "INICIO_SESION" => "Inicio de sesión",
-        "CIERRE_SESION" => "Cierre de sesión",
-        "CAMBIO_USUARIO" => "Cambio de usuario",
-        "EXPORTAR" => "Exportación",
-        "IMPRIMIR" => "Impresión",
-        _ => "Evento"
-    };
-
-    public static string Frase(RegistroAuditoria r, string singular)
-    {
-        var persona = string.IsNullOrWhiteSpace(r.UsuarioNombre) ? "Sistema" : r.UsuarioNombre;
-        var objeto = string.IsNullOrWhiteSpace(r.Etiqueta) ? singular : $"{singular} «{r.Etiqueta}»";
-
-        // Para los movimientos de caja añade el monto y la naturaleza del movimiento:
-        // saber *de cuánto* se agregó o quitó es justo lo que un auditor quiere de entrada.
-        if (r.Tabla == "cash_movements")
+        return new FiltroAuditoria
         {
-            // The stored data is preferred. For edits, a snapshot is rebuilt from the new
-            // ("despues") values in the changes.
-            var d = r.Datos ?? DespuesDe(r.Cambios);
-            var monto = Dinero(d?["amount"]);
-            var tipo = (string?)d?["type"];
-            // The direction comes from a case-insensitive substring match. Any type containing IN,
-            // ENTRADA or VENTA counts as an entrada, and any other type counts as a salida. With
-            // no type, no direction is added.
-            var entrada = tipo is not null && (tipo.Contains("IN", StringComparison.OrdinalIgnoreCase) || tipo.Contains("ENTRADA", StringComparison.OrdinalIgnoreCase) || tipo.Contains("VENTA", StringComparison.OrdinalIgnoreCase));
-            objeto = monto is null
-                ? "un movimiento de caja"
-                : $"un movimiento de caja de {monto}" + (tipo is null ? "" : entrada ? " (entrada)" : " (salida)");
-        }
-        else if (r.Tabla is "gastos" or "ingresos_manuales" or "ventas" or "cortes_caja")
-        {
-            var d = r.Datos ?? DespuesDe(r.Cambios);
-            // The first key found wins, in the order monto, total, amount, efectivocontado. A key
-            // present with a JSON null value ends the chain, and no amount is shown.
-            var monto = Dinero(d?["monto"] ?? d?["total"] ?? d?["amount"] ?? d?["efectivocontado"]);
-            if (monto is not null) objeto += $" por {monto}";
-        }
-
-        // An unknown action falls back to the stored description, or to "evento" when there is
-        // none.
-        return r.Accion switch
-        {
-            "INICIO_SESION" => $"{persona} inició sesión",
-            "CIERRE_SESION" => $"{persona} cerró sesión",
-            "CAMBIO_USUARIO" => $"{persona} cambió de usuario",
-            "CREAR" => $"{persona} registró {objeto}",
-            "EDITAR" => $"{persona} modificó {objeto}",
-            "ELIMINAR" => $"{persona} eliminó {objeto}",
-            "BORRAR" => $"{persona} borró definitivamente {objeto}",
-            "RESTAURAR" => $"{persona} restauró {objeto}",
-            "DESACTIVAR" => $"{persona} desactivó {objeto}",
-            "EXPORTAR" => $"{persona} exportó información",
-            "IMPRIMIR" => $"{persona} imprimió un documento",
-            _ => $"{persona}: {r.Descripcion ?? "evento"}"
+            DesdeUtc = desde.ToUniversalTime(),
+            HastaUtc = hasta.ToUniversalTime(),
+            UsuarioId = string.IsNullOrEmpty(UsuarioId) ? null : UsuarioId,
+            Acciones = acciones,
+            Tablas = tablas,
         };
     }
 
-    public static string Resumen(RegistroAuditoria r)
+    [RelayCommand]
+    private async Task CargarAsync()
     {
-        // The stored description wins for every action except EVENTO. For EVENTO, the summary
-        // falls back to the list of changed fields.
-        if (!string.IsNullOrWhiteSpace(r.Descripcion) && r.Accion != "EVENTO") return r.Descripcion;
-        if (r.Cambios is { } cambios && cambios.Count > 0)
+        // The user list and photos are fetched only on the first load. Later calls only reload
+        // events.
+        if (!_cargadoUnaVez)
         {
-            // deleted_at and activo are left out, so a change to only those fields gives an empty
-            // summary.
-            var campos = cambios.Properties()
-                .Where(p => p.Name is not ("deleted_at" or "activo"))
-                .Select(p => NombreCampo(p.Name))
-                .ToList();
-            if (campos.Count == 0) return string.Empty;
-            var lista = string.Join(", ", campos.Take(4));
-            // Only the first four names are listed. For example, six changed fields give "Cambió
-            // A, B, C, D y 2 más".
-            return campos.Count > 4 ? $"Cambió {lista} y {campos.Count - 4} más" : $"Cambió {lista}";
+            _cargadoUnaVez = true;
+            await CargarUsuariosAsync();
         }
-        return string.Empty;
+        await RecargarAsync();
     }
 
-    public static (string Glyph, TipoEstado Tipo) Estilo(RegistroAuditoria r) => r.Accion switch
+    private async Task CargarUsuariosAsync()
     {
-        "INICIO_SESION" => ("\uE8FA", TipoEstado.Info),
-        "CIERRE_SESION" => ("\uF3B1", TipoEstado.Neutral),
-        "CREAR" => TablasCaja.Contains(r.Tabla) ? ("\uE8C7", TipoEstado.Success) : ("\uE710", TipoEstado.Success),
-        "EDITAR" => ("\uE70F", TipoEstado.Primary),
-        "BORRAR" or "ELIMINAR" => ("\uE74D", TipoEstado.Error),
-        "RESTAURAR" => ("\uE777", TipoEstado.Purple),
-        "DESACTIVAR" => ("\uE7BA", TipoEstado.Warning),
-        _ => ("\uE946", TipoEstado.Neutral)
-    };
-
-    public static IReadOnlyList<DetalleAuditoria> Detalles(RegistroAuditoria r)
-    {
-        var lista = new List<DetalleAuditoria>();
-        if (r.Cambios is { } cambios)
+        try
         {
-            foreach (var prop in cambios.Properties())
+            var lista = await _usuarios.ListarAsync();
+            while (Usuarios.Count > 1) Usuarios.RemoveAt(1);
+            // Users without a SupabaseUserId are skipped because the audit filter is keyed by that
+            // id.
+            foreach (var u in lista.Where(u => !string.IsNullOrEmpty(u.SupabaseUserId)).OrderBy(u => u.Nombre))
             {
-                // Every changed property is listed here, including deleted_at and activo, which
-                // Resumen skips.
-                lista.Add(new DetalleAuditoria(
-                    NombreCampo(prop.Name),
-                    Valor(prop.Value["antes"], prop.Name),
-                    Valor(prop.Value["despues"], prop.Name),
-                    true));
+                Usuarios.Add(new Opcion(u.SupabaseUserId, $"{u.Nombre} {u.Apellido}".Trim()));
+                var foto = await UsuariosViewModel.CargarFotoAsync(_usuarios.FotoPerfilUrl(u));
+                // Only photos that loaded are cached. Crear then falls back to a null image.
+                if (foto is not null) _fotos[u.SupabaseUserId!] = foto;
             }
+            // "SISTEMA" is added last as a pseudo-user for events with no person behind them.
+            Usuarios.Add(new Opcion("SISTEMA", "Sistema / tienda en línea"));
         }
-        else if (r.Datos is { } datos)
-        {
-            // IDs técnicos no aportan nada a quien lee el log.
-            foreach (var prop in datos.Properties().Where(p => p.Name is not ("empresa_id" or "sucursal_id" or "usuario_id")))
-            {
-                var valor = Valor(prop.Value, prop.Name);
-                // Empty or null values are dropped from the data view. In the changes view they
-                // stay as "—", so a cleared field is still visible.
-                if (valor != "—") lista.Add(new DetalleAuditoria(NombreCampo(prop.Name), string.Empty, valor, false));
-            }
-        }
-        return lista;
+        catch { }
     }
 
-    private static JObject? DespuesDe(JObject? cambios)
+    private async Task RecargarAsync()
     {
-        if (cambios is null) return null;
-        var o = new JObject();
-        // Each change value is read as an object holding "despues". The result maps each field
-        // name to its new value.
-        foreach (var prop in cambios.Properties()) o[prop.Name] = prop.Value["despues"];
-        return o;
+        // Each reload takes a new generation number. When a slower, older request finishes after a
+        // newer one has started, the generation checks below drop its result, its error and its
+        // IsBusy reset, so only the newest filter decides what is shown.
+        var generacion = ++_generacion;   // el último filtro manda; los anteriores se descartan
+        IsBusy = true;
+        ErrorMessage = null;
+        FaltaMigracion = false;
+        SinPermiso = false;
+
+        try
+        {
+            var lote = await _repo.ListarAsync(Filtro(), desde: 0, cantidad: TamanoPagina);
+            // Checked before touching _todos. A stale batch must not replace the list of a newer
+            // filter.
+            if (generacion != _generacion) return;
+            _todos.Clear();
+            _todos.AddRange(lote.Select(Crear));
+            _siguiente = lote.Count;
+            // A full page suggests there may be more rows. When the total is an exact multiple of
+            // 300, this shows one extra "load more" that comes back empty.
+            QuedanMas = lote.Count == TamanoPagina;
+            AplicarBusqueda();
+        }
+        catch (Exception ex)
+        {
+            // A stale failure is ignored for the same reason, so it cannot blank the results of a
+            // newer request or raise its error flags.
+            if (generacion != _generacion) return;
+            _todos.Clear();
+            AplicarBusqueda();
+            if (ex.Message.Contains("auditoria", StringComparison.OrdinalIgnoreCase) &&
+                (ex.Message.Contains("does not exist") || ex.Message.Contains("PGRST205") ||
+                 ex.Message.Contains("schema cache")))
+                FaltaMigracion = true;
+            else if (ex.Message.Contains("permission denied", StringComparison.OrdinalIgnoreCase) ||
+                     ex.Message.Contains("42501"))
+                SinPermiso = true;
+            else
+                ErrorMessage = "No se pudo cargar la auditoría. Revisa tu conexión e intenta de nuevo.";
+        }
+        finally
+        {
+            // Only the newest request clears IsBusy. If an older one cleared it, the spinner would
+            // stop while the current load is still in flight.
+            if (generacion == _generacion)
+            {
+                IsBusy = false;
+                OnPropertyChanged(nameof(SinResultados));
+            }
+        }
+    }
+
+    [RelayCommand]
+    private async Task CargarMasAsync()
+    {
+        // This keeps a page load from overlapping a reload. Paging with an offset that a reload
+        // has already reset would mix results from two filters.
+        if (IsBusy || !QuedanMas) return;
+        IsBusy = true;
+        try
+        {
+            // The offset counts server rows, not filtered Eventos. The text search is applied only
+            // on the client, after loading.
+            var lote = await _repo.ListarAsync(Filtro(), desde: _siguiente, cantidad: TamanoPagina);
+            _todos.AddRange(lote.Select(Crear));
+            _siguiente += lote.Count;
+            QuedanMas = lote.Count == TamanoPagina;
+            AplicarBusqueda();
+        }
+        catch { ErrorMessage = "No se pudieron cargar más eventos."; }
+        finally { IsBusy = false; }
+    }
+
+    private void AplicarBusqueda()
+    {
+        var texto = Busqueda.Trim();
+        var filtrados = string.IsNullOrEmpty(texto)
+            ? _todos
+            : _todos.Where(e => e.Titulo.Contains(texto, StringComparison.CurrentCultureIgnoreCase)
+                || e.Resumen.Contains(texto, StringComparison.CurrentCultureIgnoreCase)
+                || e.Modulo.Contains(texto, StringComparison.CurrentCultureIgnoreCase)
+                || (e.Registro.RegistroId?.Contains(texto, StringComparison.OrdinalIgnoreCase) ?? false)
+                || e.Detalles.Any(d => d.Antes.Contains(texto, StringComparison.CurrentCultureIgnoreCase)
+                    || d.Despues.Contains(texto, StringComparison.CurrentCultureIgnoreCase))).ToList();
+
+        // The selection is matched again by Id after the list is rebuilt. If the selected event no
+        // longer passes the filter, the selection becomes null and the detail panel closes.
+        var seleccionPrevia = Seleccionado?.Registro.Id;
+        Eventos.Clear();
+        foreach (var e in filtrados) Eventos.Add(e);
+        Seleccionado = Eventos.FirstOrDefault(e => e.Registro.Id == seleccionPrevia);
+
+        // The counters reflect the filtered, loaded rows, not every row on the server.
+        TotalEventos = filtrados.Count;
+        TotalSesiones = filtrados.Count(e => e.Registro.Accion == "INICIO_SESION");
+        TotalEliminaciones = filtrados.Count(e => e.Registro.Accion is "ELIMINAR" or "BORRAR");
+        TotalCaja = filtrados.Count(e => CatalogoAuditoria.TablasCaja.Contains(e.Registro.Tabla));
+        // Events with no user, for example from the system, are not counted as active users.
+        UsuariosActivos = filtrados.Select(e => e.Registro.UsuarioId).Where(u => u is not null).Distinct().Count();
+        OnPropertyChanged(nameof(SinResultados));
+    }
+
+    [RelayCommand]
+    private void FiltrarModulo(string? modulo) => Modulo = modulo ?? string.Empty;
+
+    [RelayCommand]
+    private void FiltrarAccion(string? accion) => Accion = accion ?? string.Empty;
+
+    [RelayCommand]
+    private void LimpiarFiltros()
+    {
+        // Each assignment that changes a value triggers its own reload. The generation counter
+        // keeps only the last one.
+        Busqueda = string.Empty;
+        UsuarioId = string.Empty;
+        Modulo = string.Empty;
+        Accion = string.Empty;
+        Rango = "7";
+    }
+
+    [RelayCommand]
+    private void VerUltimos90()
+    {
+        Busqueda = string.Empty;
+        UsuarioId = string.Empty;
+        Modulo = string.Empty;
+        Accion = string.Empty;
+        Rango = "90";
+    }
+
+    [RelayCommand]
+    private void CerrarDetalle() => Seleccionado = null;
+
+    // ---- exportación ----------------------------------------------------------------------
+
+    [RelayCommand]
+    private async Task ExportarReporteAsync()
+    {
+        // Parte del filtro de fechas ACTUAL y permite otro rango propio.
+        var (desde, hasta) = Intervalo();
+        // Intervalo returns an exclusive end, so one day is taken off to show the dialog the last
+        // day actually included.
+        var opciones = ExportarAuditoriaDialogo.Mostrar(desde, hasta.AddDays(-1), Usuarios, Modulos,
+            CatalogoAuditoria.Acciones.Where(a => a.Valor != "").ToList(),
+            UsuarioId, Modulo, Accion);
+        if (opciones is null) return;
+
+        var dialogo = new Microsoft.Win32.SaveFileDialog
+        {
+            FileName = $"auditoria_pelrivik_{opciones.Desde:yyyyMMdd}_{opciones.Hasta:yyyyMMdd}.{(opciones.Pdf ? "pdf" : "csv")}",
+            Filter = opciones.Pdf ? "PDF|*.pdf" : "CSV|*.csv",
+        };
+        if (dialogo.ShowDialog() != true) return;
+
+        IsBusy = true;
+        ErrorMessage = null;
+        try
+        {
+            // Trae TODO el rango del servidor en lotes (hasta 20 000).
+            var acciones = opciones.Acciones.Count == 0 ? null
+                : opciones.Acciones.SelectMany(a => a.Split(',')).ToList();
+            string[]? tablas = null;
+            if (opciones.Modulo == "Sesiones")
+                acciones ??= "INICIO_SESION,CIERRE_SESION,CAMBIO_USUARIO".Split(',').ToList();
+            else if (!string.IsNullOrEmpty(opciones.Modulo) && CatalogoAuditoria.Modulos.TryGetValue(opciones.Modulo, out var t))
+                tablas = t;
+
+            var filtro = new FiltroAuditoria
+            {
+                DesdeUtc = opciones.Desde.Date.ToUniversalTime(),
+                HastaUtc = opciones.Hasta.Date.AddDays(1).ToUniversalTime(),
+                UsuarioId = string.IsNullOrEmpty(opciones.UsuarioId) ? null : opciones.UsuarioId,
+                Acciones = acciones,
+                Tablas = tablas,
+            };
+            var eventos = new List<EventoAuditoria>();
+            // Batches of 1000 stop after the first short batch, or once 20 000 events are reached.
+            // The last full batch can leave the total slightly above whatever a caller expects.
+            while (eventos.Count < 20_000)
+            {
+                var lote = await _repo.ListarAsync(filtro, desde: eventos.Count, cantidad: 1000);
+                eventos.AddRange(lote.Select(Crear));
+                if (lote.Count < 1000) break;
+            }
+
+            if (eventos.Count == 0)
+            {
+                Toast.Mostrar("No hay eventos con esos filtros.", TipoToast.Info);
+                return;
+            }
+
+            if (opciones.Pdf)
+            {
+                var resumen = ExportarAuditoriaDialogo.ResumenFiltros(
+                    opciones, Usuarios, CatalogoAuditoria.Acciones);
+                // QuestPDF va fuera del hilo de la interfaz: si no, esto agarra hasta 20 000 eventos.
+                await Task.Run(() => AuditoriaPdf.Generar(dialogo.FileName, eventos,
+                    opciones.Desde, opciones.Hasta, resumen, opciones.IncluirCambios));
+            }
+            else
+                await File.WriteAllTextAsync(dialogo.FileName, Csv(eventos), new System.Text.UTF8Encoding(true));
+
+            // Fire-and-forget: a failure while logging the export does not undo the file or show
+            // an error.
+            _ = _repo.RegistrarAsync("EXPORTAR",
+                $"Exportó {eventos.Count} eventos de auditoría a {(opciones.Pdf ? "PDF" : "CSV")} ({opciones.Desde:dd/MM/yyyy}–{opciones.Hasta:dd/MM/yyyy})");
+            Toast.Mostrar($"Se exportaron {eventos.Count} eventos.", TipoToast.Success);
+            // Recién exportado: ábrelo. Lo dejas en la carpeta y ni te enteras de dónde quedó.
+            if (opciones.Pdf) Compartir.Abrir(dialogo.FileName);
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = $"No se pudo exportar el reporte: {Errores.Amigable(ex)}";
+        }
+        finally { IsBusy = false; }
+    }
+
+    private static string Csv(IEnumerable<EventoAuditoria> eventos)
+    {
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine("Fecha,Usuario,Rol,Acción,Módulo,Evento,Detalle,Origen,IP,Registro");
+        foreach (var e in eventos)
+        {
+            // Sin los antes ni los después, la exportación dice que algo se cambió pero no qué.
+            var detalle = string.Join(" | ", e.Detalles.Select(d =>
+                d.EsCambio ? $"{d.Campo}: {d.Antes} → {d.Despues}" : $"{d.Campo}: {d.Despues}"));
+            sb.AppendLine(string.Join(",", new[]
+            {
+                C(e.Fecha.ToString("yyyy-MM-dd HH:mm:ss")), C(e.Usuario), C(e.Rol), C(e.AccionEtiqueta),
+                C(e.Modulo), C(e.Titulo), C(detalle), C(e.Origen), C(e.Ip), C(e.RegistroId),
+            }));
+        }
+        return sb.ToString();
     }
 
     /// <summary>
-    /// Field names match without regard to case, so "Amount" and "amount" are both formatted as
-    /// money.
+    /// Every field is quoted and any inner quotes are doubled, per CSV rules. This keeps commas,
+    /// line breaks and " | " inside a field in a single column. Null becomes an empty field.
     /// </summary>
-    static readonly HashSet<string> CamposDinero = new(StringComparer.OrdinalIgnoreCase)
-        { "amount", "monto", "total", "subtotal", "costo", "precio", "precioventa", "preciocompra", "costoreparacion", "anticipo", "saldo", "openingamount", "efectivoesperado", "efectivocontado", "diferencia", "costounitario", "preciounitario" };
-
-    private static string Valor(JToken? t, string campo)
-    {
-        if (t is null || t.Type == JTokenType.Null) return "—";
-        if (t.Type == JTokenType.Boolean) return (bool)t ? "Sí" : "No";
-        // String and date tokens are taken without their JSON quotes. Other tokens are written as
-        // compact JSON, so nested objects or arrays show as JSON text.
-        var v = t.Type == JTokenType.String ? (string)t! : t.Type == JTokenType.Date ? t.ToString(Formatting.None).Trim('"') : t.ToString(Formatting.None);
-        if (string.IsNullOrWhiteSpace(v)) return "—";
-
-        // Money is checked before dates, so a money field that parses as a number is never treated
-        // as a date. Parsing uses the invariant culture, so "1234.5" becomes "$1,234.50" in es-MX.
-        if (CamposDinero.Contains(campo) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var dd))
-            return dd.ToString("C2", Mx);
-
-        // Besides real date tokens, any field name containing "fecha" or ending in "at" is tried
-        // as a date. If it does not parse, the raw text is kept.
-        if (t.Type == JTokenType.Date || campo.Contains("fecha") || campo.EndsWith("_at") || campo.EndsWith("at"))
-        {
-            // Timestamps with no offset are read as UTC and then converted to local time, so the
-            // shown hour is always the local hour.
-            if (DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var f))
-                return f.ToLocalTime().ToString("dd/MM/yyyy HH:mm", Mx);
-        }
-
-        return v;
-    }
-
-    static readonly Dictionary<string, string> NombresCampo = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["nombre"] = "Nombre", ["apellido"] = "Apellido", ["telefono"] = "Teléfono", ["telefonoalterno"] = "Teléfono alterno",
-        ["correo"] = "Correo", ["direccion"] = "Dirección", ["notas"] = "Notas", ["nota"] = "Nota",
-        ["estado"] = "Estado", ["deleted_at"] = "Eliminado", ["activo"] = "Activo", ["rol"] = "Rol", ["permiso"] = "Permiso",
-        ["amount"] = "Monto", ["monto"] = "Monto", ["total"] = "Total", ["type"] = "Tipo", ["paymentmethod"] = "Método de pago", ["metodopago"] = "Método de pago",
-        ["concepto"] = "Concepto", ["categoria"] = "Categoría", ["descripcion"] = "Descripción",
-        ["numeroorden"] = "Número de orden", ["marca"] = "Marca", ["modelo"] = "Modelo", ["falla"] = "Falla",
-        ["costoreparacion"] = "Costo de reparación", ["anticipo"] = "Anticipo",
-        ["stockactual"] = "Stock", ["stockminimo"] = "Stock mínimo", ["precioventa"] = "Precio de venta", ["preciocompra"] = "Precio de compra",
-        ["costo"] = "Costo", ["precio"] = "Precio", ["cantidad"] = "Cantidad",
-        // ──────────────────────────── Caja ────────────────────────────
-        ["status"] = "Estado", ["openingamount"] = "Fondo inicial", ["efectivocontado"] = "Efectivo contado",
-        ["efectivoesperado"] = "Efectivo esperado", ["diferencia"] = "Diferencia", ["observaciones"] = "Observaciones",
-        ["closedat"] = "Cerrada", ["openedat"] = "Abierta", ["sessionid"] = "Sesión de caja", ["referenceid"] = "Referencia",
-        // ──────────────────────── Configuración ────────────────────────
-        ["impuesto_nombre"] = "Impuesto", ["impuesto_porcentaje"] = "Porcentaje de impuesto",
-        ["moneda"] = "Moneda", ["pais"] = "País", ["razon_social"] = "Razón social", ["rfc"] = "RFC",
-        ["logo_path"] = "Logo", ["admin_password_hash"] = "Contraseña de administrador",
-        ["ticket_ancho"] = "Ancho de ticket", ["politica_garantia"] = "Política de garantía",
-        ["prefijo_interno"] = "Prefijo interno", ["umbral_stock_bajo"] = "Umbral de stock bajo",
-        ["tienda_activa"] = "Tienda activa",
-        // ────────────────────── Ventas y compras ──────────────────────
-        ["recibida"] = "Recibida", ["espagado"] = "Pagada", ["id"] = "ID",
-    };
-
-    public static string NombreCampo(string campo)
-        => NombresCampo.TryGetValue(campo, out var etiqueta) ? etiqueta : Mx.TextInfo.ToTitleCase(campo.Replace('_', ' ').ToLowerInvariant());
+    internal static string C(string? v) => "\"" + (v ?? string.Empty).Replace("\"", "\"\"") + "\"";
 }
