@@ -39,7 +39,7 @@ public sealed partial class ServidorLC
                     return ErrorAuth(400, "invalid_credentials", "Invalid login credentials");
                 }
                 JsonObject? fila = UsuarioDe(cuenta.Id);
-                if (fila != null && (fila["activo"]?.GetValue<bool>() == false || !BaseConsultaNula(fila["deleted_at"])))
+                if (fila != null && (fila["activo"]?.GetValue<bool>() == false || !EsNulo(fila["deleted_at"])))
                 {
                     return ErrorAuth(400, "user_banned", "Usuario desactivado");
                 }
@@ -111,7 +111,7 @@ public sealed partial class ServidorLC
         }
     }
 
-    private static bool BaseConsultaNula(JsonNode? n) => Consulta.EsNulo(n);
+    private static bool EsNulo(JsonNode? n) => Consulta.EsNulo(n);
 
     /// <summary>La fila de usuarios de una cuenta.</summary>
     private JsonObject? UsuarioDe(string cuentaId) =>

@@ -190,18 +190,18 @@ public static class ParserAdb
         return new InfoBateria(porcentaje, temp, voltaje, Salud(Entero("health")), EstadoCarga(Entero("status")), fuente);
     }
 
-    /// <summary>Primera línea con datos de un "df" (se salta el encabezado): (total, usado) en bloques de 1024 B.</summary>
-    public static (long Total, long Usado)? Almacenamiento(string salida)
+    /// <summary>Primera línea con datos de un "df" (se salta el encabezado): (total, libre) en bloques de 1024 B.</summary>
+    public static (long Total, long Libre)? Almacenamiento(string salida)
     {
         // Skip(1) drops the header; the first row with a positive total wins.
         foreach (string linea in Lineas(salida).Skip(1))
         {
             string[] c = Regex.Split(linea.Trim(), @"\s+");
-            // Column 1 is read as the total and column 3 as the used value; a row whose columns
+            // Column 1 is read as the total and column 3 (Available) as the free value; a row whose columns
             // are not numbers is skipped.
-            if (c.Length >= 4 && long.TryParse(c[1], out long total) && long.TryParse(c[3], out long usado) && total > 0)
+            if (c.Length >= 4 && long.TryParse(c[1], out long total) && long.TryParse(c[3], out long libre) && total > 0)
             {
-                return (total, usado);
+                return (total, libre);
             }
         }
         return null;

@@ -322,26 +322,26 @@ public sealed partial class ReportesViewModel : ObservableObject
             // Every range check is half-open, [a, b). Adjacent chart slices and the
             // current/previous periods therefore never count the same record twice. The previous
             // period ends exactly at ini for the same reason.
-            static bool InRangoInt(DateTime f, DateTime a, DateTime b) => f >= a && f < b;
+            static bool EnRango(DateTime f, DateTime a, DateTime b) => f >= a && f < b;
 
             int Count(DateTime a, DateTime b) =>
-                dispositivos.Count(d => InRangoInt(Fecha(d.FechaIngreso), a, b));
+                dispositivos.Count(d => EnRango(Fecha(d.FechaIngreso), a, b));
 
             double IngresosTaller(DateTime a, DateTime b) =>
-                datos.Reparaciones.Where(r => InRangoInt(r.FechaEntrega.ToLocalTime(), a, b))
+                datos.Reparaciones.Where(r => EnRango(r.FechaEntrega.ToLocalTime(), a, b))
                     .Sum(r => r.TotalReparacion);
 
             double UtilidadTaller(DateTime a, DateTime b) =>
-                datos.Reparaciones.Where(r => InRangoInt(r.FechaEntrega.ToLocalTime(), a, b))
+                datos.Reparaciones.Where(r => EnRango(r.FechaEntrega.ToLocalTime(), a, b))
                     .Sum(r => r.Utilidad);
 
             double Gastos(DateTime a, DateTime b) =>
-                datos.Gastos.Where(g => InRangoInt(Fecha(g.Fecha), a, b)).Sum(g => g.Monto);
+                datos.Gastos.Where(g => EnRango(Fecha(g.Fecha), a, b)).Sum(g => g.Monto);
 
             double TiempoMedio(DateTime a, DateTime b)
             {
                 var entregados = dispositivos
-                    .Where(d => d.Estado == "ENTREGADO" && InRangoInt(Fecha(d.FechaIngreso), a, b)).ToList();
+                    .Where(d => d.Estado == "ENTREGADO" && EnRango(Fecha(d.FechaIngreso), a, b)).ToList();
                 if (entregados.Count == 0) return 0;
                 // An order without FechaEntrega is measured up to its last update instead. Orders
                 // are selected by intake date, not by delivery date.
@@ -351,7 +351,7 @@ public sealed partial class ReportesViewModel : ObservableObject
             }
 
             int NuevosClientes(DateTime a, DateTime b) =>
-                clientes.Count(c => InRangoInt(Fecha(c.FechaCreacion), a, b));
+                clientes.Count(c => EnRango(Fecha(c.FechaCreacion), a, b));
 
             // ===================== Métricas del período actual y del anterior =====================
             var nPeriodo = Count(ini, fin);
@@ -380,7 +380,7 @@ public sealed partial class ReportesViewModel : ObservableObject
                 .OrderByDescending(x => x.Item2).Take(5).ToList();
             Llenar(TopMarcas, Ranking(topMarcas, v => v.ToString("0")));
 
-            var periodoDisp = dispositivos.Where(d => InRangoInt(Fecha(d.FechaIngreso), ini, fin)).ToList();
+            var periodoDisp = dispositivos.Where(d => EnRango(Fecha(d.FechaIngreso), ini, fin)).ToList();
             var topFallas = periodoDisp.Where(d => d.FallaReportada != string.Empty)
                 .GroupBy(d => (d.Marca, d.FallaReportada)).Select(g => (Etiqueta: $"{g.Key.Marca} · {g.Key.FallaReportada}", Valor: (double)g.Count()))
                 .OrderByDescending(x => x.Item2).Take(5).ToList();
@@ -393,18 +393,18 @@ public sealed partial class ReportesViewModel : ObservableObject
 
             // ================================ Ventas ================================
             double IngresosVentas(DateTime a, DateTime b) =>
-                datos.Ventas.Where(v => InRangoInt(Fecha(v.Venta.FechaVenta), a, b))
+                datos.Ventas.Where(v => EnRango(Fecha(v.Venta.FechaVenta), a, b))
                     .Sum(v => v.Items.Count > 0 ? v.Items.Sum(i => i.Ganancia) : v.Venta.Total);
 
-            var ventasPeriodo = datos.Ventas.Where(v => InRangoInt(Fecha(v.Venta.FechaVenta), ini, fin)).ToList();
-            var ventasPeriodoPrev = datos.Ventas.Where(v => InRangoInt(Fecha(v.Venta.FechaVenta), iniPrev, finPrev)).ToList();
+            var ventasPeriodo = datos.Ventas.Where(v => EnRango(Fecha(v.Venta.FechaVenta), ini, fin)).ToList();
+            var ventasPeriodoPrev = datos.Ventas.Where(v => EnRango(Fecha(v.Venta.FechaVenta), iniPrev, finPrev)).ToList();
             // Sales contribute to gross income as Subtotal − Descuento, which excludes the tax
             // charged on the sale.
             var VentasSinImpuesto = (DateTime a, DateTime b) =>
-                datos.Ventas.Where(v => InRangoInt(Fecha(v.Venta.FechaVenta), a, b))
+                datos.Ventas.Where(v => EnRango(Fecha(v.Venta.FechaVenta), a, b))
                     .Sum(v => v.Venta.Subtotal - v.Venta.Descuento);
             var IngresosManuales = (DateTime a, DateTime b) =>
-                datos.IngresosManuales.Where(i => !i.EsAportacion && InRangoInt(Fecha(i.Fecha), a, b))
+                datos.IngresosManuales.Where(i => !i.EsAportacion && EnRango(Fecha(i.Fecha), a, b))
                     .Sum(i => i.Monto);
 
             var gananciaTienda = IngresosVentas(ini, fin);
@@ -463,7 +463,7 @@ public sealed partial class ReportesViewModel : ObservableObject
                     Gastos(i.start, i.end))),
                 Dinero));
 
-            var ingresosPorMetodo = datos.IngresosManuales.Where(i => !i.EsAportacion && InRangoInt(Fecha(i.Fecha), ini, fin))
+            var ingresosPorMetodo = datos.IngresosManuales.Where(i => !i.EsAportacion && EnRango(Fecha(i.Fecha), ini, fin))
                 .GroupBy(i => i.Tipo).Select(g => (Etiqueta: g.Key, Valor: g.Sum(i => i.Monto)))
                 .OrderByDescending(x => x.Item2).ToList();
             Llenar(MetodosPagoIngresos, Ranking(ingresosPorMetodo, Dinero));
@@ -509,7 +509,7 @@ public sealed partial class ReportesViewModel : ObservableObject
             });
 
             Llenar(BarrasClientes, Barras(intervalos.Select(i =>
-                (i.label, (double)clientes.Count(c => InRangoInt(Fecha(c.FechaCreacion), i.start, i.end)), 0.0)),
+                (i.label, (double)clientes.Count(c => EnRango(Fecha(c.FechaCreacion), i.start, i.end)), 0.0)),
                 v => v.ToString("0")));
             Llenar(ClientesFrecuentes, Ranking(frecuentes, v => $"{v:0} órdenes"));
 
