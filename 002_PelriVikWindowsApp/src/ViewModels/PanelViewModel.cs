@@ -93,7 +93,7 @@ public sealed partial class PanelViewModel : ObservableObject
     /// <summary>
     /// The range is half-open, [a, b), so adjacent buckets never count a record twice.
     /// </summary>
-    private static bool AgenteEnRango(DateTime f, DateTime a, DateTime b) => f >= a && f < b;
+    private static bool EnRango(DateTime f, DateTime a, DateTime b) => f >= a && f < b;
 
     /// <summary>
     /// Orders without a delivery date fall back to their last update as the closing date.
@@ -169,16 +169,16 @@ public sealed partial class PanelViewModel : ObservableObject
 
             // Repair dates are typed values converted to local time, while the other sources are
             // ISO strings read by Fecha. All ranges are compared in local time.
-            double Vr(DateTime a, DateTime b) => datos.Reparaciones.Where(r => AgenteEnRango(r.FechaEntrega.ToLocalTime(), a, b)).Sum(r => (double)r.TotalReparacion);
+            double Vr(DateTime a, DateTime b) => datos.Reparaciones.Where(r => EnRango(r.FechaEntrega.ToLocalTime(), a, b)).Sum(r => r.TotalReparacion);
             // Store income is Subtotal minus Descuento, so the amount excludes anything Total adds
             // on top of the subtotal.
-            double Vt(DateTime a, DateTime b) => datos.Ventas.Where(v => AgenteEnRango(Fecha(v.Venta.FechaVenta), a, b)).Sum(v => (double)v.Venta.Subtotal - (double)v.Venta.Descuento);
-            double If(DateTime a, DateTime b) => datos.IngresosManuales.Where(i => !i.EsAportacion && AgenteEnRango(Fecha(i.Fecha), a, b)).Sum(i => (double)i.Monto);
-            double Gt(DateTime a, DateTime b) => datos.Gastos.Where(g => AgenteEnRango(Fecha(g.Fecha), a, b)).Sum(g => (double)g.Monto);
-            double Up(DateTime a, DateTime b) => datos.Reparaciones.Where(r => AgenteEnRango(r.FechaEntrega.ToLocalTime(), a, b)).Sum(r => (double)r.Utilidad);
+            double Vt(DateTime a, DateTime b) => datos.Ventas.Where(v => EnRango(Fecha(v.Venta.FechaVenta), a, b)).Sum(v => v.Venta.Subtotal - v.Venta.Descuento);
+            double If(DateTime a, DateTime b) => datos.IngresosManuales.Where(i => !i.EsAportacion && EnRango(Fecha(i.Fecha), a, b)).Sum(i => i.Monto);
+            double Gt(DateTime a, DateTime b) => datos.Gastos.Where(g => EnRango(Fecha(g.Fecha), a, b)).Sum(g => g.Monto);
+            double Up(DateTime a, DateTime b) => datos.Reparaciones.Where(r => EnRango(r.FechaEntrega.ToLocalTime(), a, b)).Sum(r => r.Utilidad);
             // A sale with no items contributes its whole Total as profit. Otherwise the profit is
             // the sum of the item gains.
-            double Uv(DateTime a, DateTime b) => datos.Ventas.Where(v => AgenteEnRango(Fecha(v.Venta.FechaVenta), a, b)).Sum(v => v.Items.Count > 0 ? v.Items.Sum(i => (double)i.Ganancia) : (double)v.Venta.Total);
+            double Uv(DateTime a, DateTime b) => datos.Ventas.Where(v => EnRango(Fecha(v.Venta.FechaVenta), a, b)).Sum(v => v.Items.Count > 0 ? v.Items.Sum(i => i.Ganancia) : v.Venta.Total);
 
             Ventas = Dinero(Vr(inicio, fin) + Vt(inicio, fin) + If(inicio, fin));
             Gastos = Dinero(Gt(inicio, fin));
