@@ -32,7 +32,7 @@ public sealed class ConexionLC
 	/// </summary>
 	public string Ip { get; set; } = "127.0.0.1";
 
-	public int Puerto { get; set; } = 5480;
+	public int Puerto { get; set; } = PelriVik.LC.Servidor.ServidorLC.PuertoPorDefecto;
 
 	/// <summary>
 	/// The server always reaches itself through loopback whatever Ip holds; a client trims Ip so a

@@ -40,14 +40,14 @@ public static class ConfiguracionLocal
     /// <summary>
     /// Clamped again on read, so a hand-edited 0 still prints one copy.
     /// </summary>
-    public static int EtiquetaEquipoCopias => Math.Clamp(Leer().EtiquetaEquipoCopias, 1, 10);
+    public static int EtiquetaEquipoCopias => Math.Clamp(Leer().EtiquetaEquipoCopias, 1, EtiquetaEquipo.CopiasMax);
 
     public static void GuardarEtiquetaEquipo(FormatoEtiquetaEquipo formato, bool blancoNegro, int copias)
     {
         var datos = Leer();
         datos.EtiquetaEquipoFormato = formato.ToString();
         datos.EtiquetaEquipoBlancoNegro = blancoNegro;
-        datos.EtiquetaEquipoCopias = Math.Clamp(copias, 1, 10);
+        datos.EtiquetaEquipoCopias = Math.Clamp(copias, 1, EtiquetaEquipo.CopiasMax);
         try { File.WriteAllText(Archivo, JsonSerializer.Serialize(datos)); } catch { }
     }
 

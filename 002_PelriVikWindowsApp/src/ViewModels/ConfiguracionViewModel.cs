@@ -335,7 +335,7 @@ public sealed partial class ConfiguracionViewModel : ObservableObject
 
     // ---------- Generador de tarjetas ----------
     public int CantidadTarjetasValida =>
-        int.TryParse(CantidadTarjetas, out var n) ? Math.Clamp(n, 0, 500) : 0;
+        int.TryParse(CantidadTarjetas, out var n) ? Math.Clamp(n, 0, TarjetaCliente.CantidadMax) : 0;
 
     /// <summary>
     /// Example: with prefix "CLI-", last number 41 and quantity 10, the range shown runs from the

@@ -210,7 +210,7 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
     /// Copies stay between 1 and 10. These checks enable or disable the minus and plus commands.
     /// </summary>
     private bool PuedeMenosCopias() => CopiasEtiqueta > 1;
-    private bool PuedeMasCopias() => CopiasEtiqueta < 10;
+    private bool PuedeMasCopias() => CopiasEtiqueta < EtiquetaEquipo.CopiasMax;
 
     [RelayCommand(CanExecute = nameof(PuedeMenosCopias))]
     private void MenosCopias() => CopiasEtiqueta--;
