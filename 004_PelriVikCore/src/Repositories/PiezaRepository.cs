@@ -122,8 +122,7 @@ public sealed class PiezaRepository
         Sync.GuardarLocal(bd, pieza);
         await _local.ConfirmarAsync();
 
-        var releida = Sync.Releer(bd, pieza);
-        return releida;
+        return Sync.Releer(bd, pieza);
     }
 
     public Task<Pieza> RegistrarEntradaAsync(
