@@ -99,7 +99,7 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
         _descuentoPuntosEntrega = UsarPuntosEntrega ? Math.Min(_descuentoPuntosMax, total) : 0;
         // Pending balance is total minus the points discount, with tax as configured, minus the
         // client's advance, never negative. Example without tax: total 500, points 50, advance 100 gives 350.
-        SaldoPendienteEntrega = Math.Max(0, TaxCalculator.Calcular(total - _descuentoPuntosEntrega, _config?.ImpuestoPorcentaje ?? "", _config?.PreciosIncluyenImpuesto ?? false).Total - Cliente.SaldoAbonado);
+        SaldoPendienteEntrega = Math.Max(0, TotalCliente(total - _descuentoPuntosEntrega) - Cliente.SaldoAbonado);
 
         var simbolo = Simbolo;
         var recibido = ParsearDouble(MontoEfectivo);
@@ -159,7 +159,7 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
             }
 
             var totalCompleto = d.CostoReparacion + Piezas.Sum(p => p.PrecioVenta * p.Cantidad);
-            var totalCliente = TaxCalculator.Calcular(totalCompleto, _config?.ImpuestoPorcentaje ?? "", _config?.PreciosIncluyenImpuesto ?? false).Total;
+            var totalCliente = TotalCliente(totalCompleto);
             var saldoConsumido = Math.Min(saldoAbonado, totalCliente);
             var saldoPendiente = totalCliente - saldoConsumido;
             // Digital is applied first and capped at what is still owed, so cash only covers the
@@ -283,7 +283,7 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
         var pagado = EsEntregado ? d.Anticipo : Cliente.SaldoAbonado;
         // The balance includes tax according to the configuration; before delivery, the amount
         // paid is the client's current credit balance.
-        var total = TaxCalculator.Calcular(d.CostoReparacion + refacciones, _config?.ImpuestoPorcentaje ?? "", _config?.PreciosIncluyenImpuesto ?? false).Total;
+        var total = TotalCliente(d.CostoReparacion + refacciones);
         var saldo = Math.Max(0, total - pagado);
         var texto = $"Hola {Cliente.Nombre}, tu equipo {d.Marca} {d.Modelo} (orden {d.NumeroOrden}) está en estado {EstadoEtiqueta}. " +
                     $"Saldo: {Simbolo}{saldo.ToString("0.00", CultureInfo.InvariantCulture)}.";

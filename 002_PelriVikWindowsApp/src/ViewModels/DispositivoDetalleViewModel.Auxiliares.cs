@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using PelriVik.Core;
 using PelriVik.Core.Models;
 using PelriVik.Windows.App.Services;
 
@@ -37,6 +38,10 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
         // Rows keep the order of the calls.
         filas.Add(new FilaDato(etiqueta, valor));
     }
+
+    /// <summary>Lo que paga el cliente por <paramref name="monto"/>: con el impuesto encima si los precios no lo incluyen.</summary>
+    private double TotalCliente(double monto) =>
+        TaxCalculator.Calcular(monto, _config?.ImpuestoPorcentaje ?? string.Empty, _config?.PreciosIncluyenImpuesto ?? false).Total;
 
     /// <summary>Opción de formato para la etiqueta del dispositivo.</summary>
     /// <param name="Valor">Formato representado.</param>

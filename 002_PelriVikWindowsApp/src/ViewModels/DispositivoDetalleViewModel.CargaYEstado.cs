@@ -451,7 +451,7 @@ public sealed partial class DispositivoDetalleViewModel : ObservableObject
                 // el saldo a favor baja solo por lo que se usó y lo que falta queda como deuda.
                 var fresco = await _clientes.ObtenerPorIdAsync(d.ClienteId) ?? Cliente;
                 var total = d.CostoReparacion + Piezas.Sum(p => p.PrecioVenta * p.Cantidad);
-                var totalCliente = TaxCalculator.Calcular(total, _config?.ImpuestoPorcentaje ?? string.Empty, _config?.PreciosIncluyenImpuesto ?? false).Total;
+                var totalCliente = TotalCliente(total);
                 // The deposit used is the client's credit capped at the total and never below 0.
                 // For example, a total of 150 with a credit of 200 uses 150 and leaves no debt; a
                 // credit of 50 uses 50 and adds 100 of debt.
