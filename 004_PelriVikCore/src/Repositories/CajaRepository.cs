@@ -31,17 +31,21 @@ public sealed class CajaRepository
 
     private List<CashMovement> Movimientos() => SyncMovimientos.Todos(_local.Db);
 
-    /// <summary>Movimientos de ingreso cuyo PDV fue ese dispositivo. El número se resuelve
+    /// <summary>Movimientos de ese tipo cuyo PDV fue ese dispositivo. El número se resuelve
     /// en ambos sentidos para tolerar filas que vienen con el id remoto sin traducir.</summary>
-    private List<CashMovement> VentasPorDispositivo(long dispositivoId)
+    private List<CashMovement> MovimientosPorDispositivo(long dispositivoId, string tipo)
     {
         // The id is matched both resolved and as given, because rows may still hold the remote id.
         var idLocal = _local.Db.Resolver("dispositivos", dispositivoId);
         return Movimientos()
-            .Where(m => m.Type == "SALE"
+            .Where(m => m.Type == tipo
                         && (m.ReferenceId == idLocal || m.ReferenceId == dispositivoId))
             .ToList();
     }
+
+    /// <summary>Si el movimiento es de esa sesión, con su id tal cual o ya resuelto.</summary>
+    private bool EsDeSesion(CashMovement m, long? sesionId) =>
+        sesionId is { } s && (m.SessionId == s || m.SessionId == _local.Db.Resolver(TablaSesiones, s));
 
     /// <summary>Si este dispositivo tiene plata en la caja, al ser retirado hay que revertirla.
     /// Se consulta con sincronización previa porque sus ventas pueden estar hechas en otra PC.
@@ -49,7 +53,7 @@ public sealed class CajaRepository
     public async Task<bool> HayIngresoPorDispositivoAsync(long dispositivoId)
     {
         await _local.RefrescarAsync();
-        return VentasPorDispositivo(dispositivoId).Count > 0;
+        return MovimientosPorDispositivo(dispositivoId, "SALE").Count > 0;
     }
 
     /// <summary>
@@ -61,13 +65,10 @@ public sealed class CajaRepository
     {
         // All matching rows are handled locally first, and then confirmed once.
         var sesionActualId = SesionActivaLocal()?.Id;
-        long? sesionActualLocal = sesionActualId is { } s ? _local.Db.Resolver(TablaSesiones, s) : null;
         // A sale already compensated by an earlier undo keeps its ADJUSTMENT and is not compensated again.
-        var idLocal = _local.Db.Resolver("dispositivos", dispositivoId);
-        var ajustes = Movimientos().Where(a => a.Type == "ADJUSTMENT"
-            && (a.ReferenceId == idLocal || a.ReferenceId == dispositivoId)).ToList();
-        foreach (var m in VentasPorDispositivo(dispositivoId))
-            if (sesionActualId != null && (m.SessionId == sesionActualId || m.SessionId == sesionActualLocal))
+        var ajustes = MovimientosPorDispositivo(dispositivoId, "ADJUSTMENT");
+        foreach (var m in MovimientosPorDispositivo(dispositivoId, "SALE"))
+            if (EsDeSesion(m, sesionActualId))
                 SyncMovimientos.BorrarLocal(_local.Db, m);
             else if (ajustes.FirstOrDefault(a => a.PaymentMethod == m.PaymentMethod && Math.Abs(a.Amount + m.Amount) < 0.005) is { } hecho)
                 ajustes.Remove(hecho);
@@ -103,12 +104,10 @@ public sealed class CajaRepository
             ?? candidatos.OrderBy(m => Math.Abs((Fechas.Utc(m.CreatedAt) - cuando).TotalSeconds)).FirstOrDefault();
         if (mov == null) return false;
 
-        var sesionActualId = SesionActivaLocal()?.Id;
         // The session id is compared in both forms too. A movement in the open session is simply
         // deleted. Otherwise a compensating ADJUSTMENT is added with the opposite sign: reversing
         // an EXPENSE of 50 adds +50, and reversing a 100 sale adds −100.
-        if (sesionActualId != null && (mov.SessionId == sesionActualId
-            || mov.SessionId == _local.Db.Resolver(TablaSesiones, sesionActualId.Value)))
+        if (EsDeSesion(mov, SesionActivaLocal()?.Id))
             SyncMovimientos.BorrarLocal(_local.Db, mov);
         else
             await AgregarMovimientoLocalAsync("ADJUSTMENT", mov.PaymentMethod,
