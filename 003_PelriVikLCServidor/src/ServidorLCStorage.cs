@@ -13,6 +13,10 @@ public sealed partial class ServidorLC
 {
     private static readonly FileExtensionContentTypeProvider Tipos = new();
 
+    /// <summary>Los únicos buckets que la ruta pública sirve sin token: el logo y las fotos de
+    /// perfil, y las fotos que ve el comprador de la tienda en línea.</summary>
+    private static readonly HashSet<string> BucketsPublicos = ["empresa-branding", "accesorios-tienda"];
+
     /// <returns>La ruta completa dentro del bucket, o null si se sale de él o el bucket no es válido.</returns>
     private string? RutaArchivo(string bucket, string ruta)
     {
@@ -35,7 +39,8 @@ public sealed partial class ServidorLC
         app.MapPost("/storage/v1/object/{bucket}/{**ruta}", (HttpContext ctx, string bucket, string ruta) => SubirArchivo(ctx, bucket, ruta));
         app.MapPut("/storage/v1/object/{bucket}/{**ruta}", (HttpContext ctx, string bucket, string ruta) => SubirArchivo(ctx, bucket, ruta));
 
-        app.MapGet("/storage/v1/object/public/{bucket}/{**ruta}", (string bucket, string ruta) => ServirArchivo(bucket, ruta));
+        app.MapGet("/storage/v1/object/public/{bucket}/{**ruta}", (string bucket, string ruta) =>
+            BucketsPublicos.Contains(bucket) ? ServirArchivo(bucket, ruta) : NoAutorizado());
 
         app.MapGet("/storage/v1/object/authenticated/{bucket}/{**ruta}", (HttpContext ctx, string bucket, string ruta) =>
             Identificar(ctx) is null ? NoAutorizado() : ServirArchivo(bucket, ruta));

@@ -305,6 +305,7 @@ public sealed class ServidorLCTests(ServidorConfigurado f) : IClassFixture<Servi
         Assert.Equal([7, 8], await Bajar("ordenes/1.png"));
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await S.Enviar(HttpMethod.Get, "/storage/v1/object/fotos/ordenes/1.png", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await S.Enviar(HttpMethod.Get, "/storage/v1/object/public/fotos/ordenes/1.png", null)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await S.Enviar(HttpMethod.Get, "/storage/v1/object/fotos/ordenes/2.png", f.Token)).StatusCode);
     }
 }
