@@ -282,18 +282,22 @@ public sealed partial class AuditoriaViewModel : ObservableObject
         // has already reset would mix results from two filters.
         if (IsBusy || !QuedanMas) return;
         IsBusy = true;
+        // A reload started while this page is in flight takes a new generation; the page, its
+        // error and its IsBusy reset are then dropped, as in RecargarAsync.
+        var generacion = _generacion;
         try
         {
             // The offset counts server rows, not filtered Eventos. The text search is applied only
             // on the client, after loading.
             var lote = await _repo.ListarAsync(Filtro(), desde: _siguiente, cantidad: TamanoPagina);
+            if (generacion != _generacion) return;
             _todos.AddRange(lote.Select(Crear));
             _siguiente += lote.Count;
             QuedanMas = lote.Count == TamanoPagina;
             AplicarBusqueda();
         }
-        catch { ErrorMessage = "No se pudieron cargar más eventos."; }
-        finally { IsBusy = false; }
+        catch { if (generacion == _generacion) ErrorMessage = "No se pudieron cargar más eventos."; }
+        finally { if (generacion == _generacion) IsBusy = false; }
     }
 
     private void AplicarBusqueda()
