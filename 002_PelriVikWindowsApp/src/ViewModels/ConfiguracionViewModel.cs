@@ -10,6 +10,7 @@ using PelriVik.Core.Auth;
 using PelriVik.Core.Models;
 using PelriVik.Core.Repositories;
 using PelriVik.Core.Respaldo;
+using PelriVik.LC.Servidor;
 using PelriVik.Windows.App.Services;
 
 namespace PelriVik.Windows.App.ViewModels;
@@ -912,9 +913,10 @@ public sealed partial class ConfiguracionViewModel : ObservableObject
                 var anterior = Dialogos.PedirTexto("Contraseña de administrador",
                     "Escribe la contraseña de administrador actual.", "", true, "Continuar");
                 if (anterior is null) return;
-                // The stored hash is compared without regard to letter case, so a hex string saved
-                // in upper or lower case still matches.
-                if (!string.Equals(EmpresaRepository.HashSha256(anterior), actual, StringComparison.OrdinalIgnoreCase))
+                // The hash is salted PBKDF2, as the server keeps its accounts. One saved before that
+                // is a SHA-256 hex string, compared without regard to letter case.
+                if (!Seguridad.VerificarContrasena(anterior, actual)
+                    && !string.Equals(EmpresaRepository.HashSha256(anterior), actual, StringComparison.OrdinalIgnoreCase))
                 { ErrorMessage = "La contraseña actual no es correcta."; return; }
             }
 
@@ -931,7 +933,7 @@ public sealed partial class ConfiguracionViewModel : ObservableObject
             if (confirma != nueva) { ErrorMessage = "Las contraseñas no coinciden."; return; }
 
             IsBusy = true;
-            await _empresa.GuardarHashAdminAsync(EmpresaRepository.HashSha256(nueva));
+            await _empresa.GuardarHashAdminAsync(Seguridad.HashContrasena(nueva));
             MensajeOk = "Contraseña de administrador actualizada en todos los dispositivos.";
         }
         catch (Exception ex) { ErrorMessage = "No se pudo cambiar la contraseña: " + Errores.Amigable(ex); }

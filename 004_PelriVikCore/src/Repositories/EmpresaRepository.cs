@@ -177,7 +177,8 @@ public sealed class EmpresaRepository
     }
 
     /// <summary>
-    /// Lowercase hex of the UTF-8 SHA-256; stored hashes must be compared in this same format.
+    /// Lowercase hex of the UTF-8 SHA-256: the format of admin password hashes saved before they
+    /// were salted, which are still compared in it.
     /// </summary>
     public static string HashSha256(string texto)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(texto))).ToLowerInvariant();
